@@ -1,0 +1,12 @@
+namespace SolmeLix.Channels
+{
+    /// <summary>
+    /// Placeholder type for the namespace.
+    /// </summary>
+    internal class NamespaceDoc
+    {
+        public NamespaceDoc()
+        {
+        }
+    }
+}

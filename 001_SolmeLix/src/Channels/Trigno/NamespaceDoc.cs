@@ -1,0 +1,9 @@
+namespace SolmeLix.Channels.Trigno
+{
+    internal class NamespaceDoc
+    {
+        public NamespaceDoc()
+        {
+        }
+    }
+}

@@ -1,0 +1,1 @@
+namespace SolmeLix.Contracts { internal class NamespaceDoc { } }

@@ -1,0 +1,9 @@
+namespace SolmeLix.DataSources
+{
+    /// <summary>
+    /// Holds no code.
+    /// </summary>
+    class NamespaceDoc
+    {
+    }
+}

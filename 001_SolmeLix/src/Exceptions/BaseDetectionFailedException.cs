@@ -1,0 +1,16 @@
+using System;
+
+namespace SolmeLix.Exceptions;
+
+/// <summary>
+/// Thrown when detecting a base station fails.
+/// </summary>
+public class BaseDetectionFailedException : Exception
+{
+    public BaseDetectionFailedException()
+    { }
+    public BaseDetectionFailedException(string message) : base(message)
+    { }
+    public BaseDetectionFailedException(string message, Exception inner) : base(message, inner)
+    { }
+}

@@ -1,0 +1,12 @@
+namespace SolmeLix.Utils
+{
+    /// <summary>
+    /// Fixed is the default value.
+    /// </summary>
+    public enum ChannelTiming
+    {
+        Fixed,
+        Variable,
+        None
+    }
+}

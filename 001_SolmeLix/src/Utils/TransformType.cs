@@ -1,0 +1,12 @@
+namespace SolmeLix.Utils
+{
+    /// <summary>
+    /// TimeSeries is the default value.
+    /// </summary>
+    public enum TransformType
+    {
+        TimeSeries,
+        Event,
+        FrequencySeries
+    }
+}

@@ -1,0 +1,5 @@
+using SolmeLix.Channels;
+
+namespace SolmeLix.Utils.TrignoBt
+{
+}

@@ -1,0 +1,5 @@
+using SolmeLix.Utils.TrignoLink;
+
+namespace SolmeLix.Utils.TrignoLink
+{
+}

@@ -118,6 +118,7 @@ namespace SolmeLix.Channels
             switch (unit)
             {
                 case Units.MILLIVOLTS:           return "mV";
+                case Units.MicroVolt:            return "µV";
                 case Units.G:                    return "G";
                 case Units.DEG_S:                return "deg/s";
                 case Units.MICROTESLA:           return "µT";

@@ -1,6 +1,6 @@
 using SolmeLix.Components.TrignoLink;
-using SolmeLix.DataSources.FirmwareVersions.LinkFirmwareVersions;
-using SolmeLix.Utils.TrignoConfiguration;
+using static SolmeLix.DataSources.FirmwareVersions.LinkFirmwareVersions;
+using static SolmeLix.Utils.TrignoConfiguration;
 
 namespace SolmeLix.Contracts
 {

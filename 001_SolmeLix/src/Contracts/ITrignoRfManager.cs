@@ -1,12 +1,12 @@
 using SolmeLix.Channels;
 using SolmeLix.Components;
 using SolmeLix.Components.TrignoRf;
-using SolmeLix.DataSources.FirmwareVersions.CentroFirmwareVersions;
-using SolmeLix.DataSources.FirmwareVersions.LiteFirmwareVersions;
+using static SolmeLix.DataSources.FirmwareVersions.CentroFirmwareVersions;
+using static SolmeLix.DataSources.FirmwareVersions.LiteFirmwareVersions;
 using SolmeLix.Utils;
 using SolmeLix.Utils.Trigno;
 using SolmeLix.Utils.TrignoCentro;
-using SolmeLix.Utils.TrignoConfiguration;
+using static SolmeLix.Utils.TrignoConfiguration;
 
 namespace SolmeLix.Contracts
 {

@@ -187,9 +187,9 @@ namespace SolmeLix.DataConverters
         {
             switch (chan.ChannelTiming)
             {
-                // Base-timed channels with a known samples-per-frame get fixed spacing; -1 means
+                // Fixed-timed channels with a known samples-per-frame get fixed spacing; -1 means
                 // the count varies, so times are fitted to the frame instead.
-                case Utils.ChannelTiming.Base:
+                case Utils.ChannelTiming.Fixed:
                     {
                         double t0Offset = GetT0Offset(chan);
                         double samplingPeriod = 1D / chan.SampleRate;

@@ -1,6 +1,4 @@
 using SolmeLix.Channels;
-using SolmeLix.Functional;
-using SolmeLix.SignalFlow;
 using SolmeLix.Utils;
 
 using SerialPort = RJCP.IO.Ports.SerialPort;

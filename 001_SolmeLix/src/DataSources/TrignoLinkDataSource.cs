@@ -324,7 +324,7 @@ namespace SolmeLix.DataSources
             });
         }
 
-        internal override async Task<bool> DisableSelectedComponent(Components.Component component)
+        internal override async Task<bool> DisableSelectedComponent(Component component)
         {
             if (component.State == SelectionState.Allocated)
             {
@@ -343,7 +343,7 @@ namespace SolmeLix.DataSources
             return false;
         }
 
-        internal override async Task<bool> EnableSelectedComponent(Components.Component component)
+        internal override async Task<bool> EnableSelectedComponent(Component component)
         {
             if (component.State == SelectionState.Invalid)
             {
@@ -1024,7 +1024,7 @@ namespace SolmeLix.DataSources
                     mDeviceMemoryManager.UpdateDeviceMemory(mLinkComms[i], null);
                 }
             }
-            ProcessComponentEvent(ComponentEvent.ScanComplete);
+            ProcessComponentEvent(ComponentEvent.ScanComplete, null);
             DatasourceState = EXCLUSIVE_STATE.NONE;
             UpdateSystemStateLocalStorage();
 
@@ -1041,6 +1041,20 @@ namespace SolmeLix.DataSources
                     ApiTrace.Message($"{comp.FriendlyName} removed from the registry");
                 }
             }
+        }
+
+        /// <summary>
+        /// The Link has no sensor information stream, so the pipeline's information mode passes
+        /// over it.
+        /// </summary>
+        internal override Task<bool> StreamInformation()
+        {
+            return Task.FromResult(true);
+        }
+
+        internal override Task<bool> StopStreamingInformation()
+        {
+            return Task.FromResult(true);
         }
 
         internal override async Task StopReadFrames()
@@ -1247,7 +1261,7 @@ namespace SolmeLix.DataSources
             {
                 if (sensor.Sid == sensorId)
                 {
-                    foreach (var channel in sensor.LinkChannels)
+                    foreach (var channel in sensor.Chans)
                     {
                         if (channel.InternalName == internalName && !channel.Name.Equals(name))
                         {

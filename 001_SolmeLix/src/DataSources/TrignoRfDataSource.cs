@@ -11,30 +11,25 @@ using SolmeLix.Configurations;
 using SolmeLix.Frames;
 using SolmeLix.Utils;
 using SolmeLix.EvrelixDevices;
-using SolmeLix.Pipelines.Local;
 using SolmeLix.Channels.Trigno;
 using System.Threading;
 using System.Threading.Tasks;
 using SolmeLix.Exceptions;
-using SolmeLix.Configurations.Sections;
 using SolmeLix.Components;
 using SolmeLix.Components.TrignoRf;
 using SolmeLix.Contracts;
 using System.ComponentModel;
+using Component = SolmeLix.Components.Component;
 using SolmeLix.Components.TrignoRf.Legacy;
 using SolmeLix.Utils.Trigno;
 using SolmeLix.LocalMemory;
 using System.Text.Json;
-using SolmeLix.LocalMemory.V1;
-using SolmeLix.Sessions;
 using System.Text.Json.Serialization;
 using SolmeLix.Utils.Trigno.MemoryManager;
 using SolmeLix.Utils.MemorySerializer;
 using SolmeLix.Configurations.DataSource;
 using SolmeLix.LocalMemory.BaseMemory;
-using CentroDLL;
-using SolmeLix.Utils.TrignoLicense;
-using SolmeLix.Utils.TrignoConfiguration;
+using static SolmeLix.Utils.TrignoConfiguration;
 using SolmeLix.Utils.TrignoCentro;
 
 namespace SolmeLix.DataSources;
@@ -274,7 +269,7 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
 
     internal int DeviceCount => mTrignoComms.Length;
 
-    internal override async Task ReadFrames(BlockingCollection<FwFrame> outputQueue, Dictionary<string, (string deviceType, string firmwareVersion)> outOfDateSensors, CancellationTokenSource cts)
+    internal override async Task ReadFrames(BlockingCollection<FwFrame> outputQueue, Dictionary<string, (string, string)> outOfDateSensors, CancellationTokenSource cts)
     {
       // TRIGGERED_SENSORS and SENSOR_INDEX_BY_GUID are static. They are rebuilt from the allocated
       // components on every run, in ComponentRegistry enumeration order.
@@ -3284,12 +3279,12 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
              mTrignoComms[baseIndex].EraseFlash() == BaseComms.SEND_COMMAND_RESULT.SUCCESS;
     }
 
-    public bool SetWiredAnalogInputConfiguration(int deviceIndex, WiredAnalogInputSettings settings)
+    public virtual bool SetWiredAnalogInputConfiguration(int deviceIndex, WiredAnalogInputSettings settings)
     {
       return false;
     }
 
-    public bool GetWiredAnalogInputConfigurations(int deviceIndex, out WiredAnalogInputSettings settings)
+    public virtual bool GetWiredAnalogInputConfigurations(int deviceIndex, out WiredAnalogInputSettings settings)
     {
       settings = new WiredAnalogInputSettings();
       return false;
@@ -3347,7 +3342,7 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
       mDeprecatedLocalStorageManager?.SaveSystemStateToStorage(deviceInfo);
     }
 
-    public Task<int> CentroFirmwareUpdate(int baseIndex, FirmwareVersions.CentroFirmwareVersions.CentroFirmwareVersionSet firmwareVersionSet, CancellationToken cancellationToken)
+    public virtual Task<int> CentroFirmwareUpdate(int baseIndex, FirmwareVersions.CentroFirmwareVersions.CentroFirmwareVersionSet firmwareVersionSet, CancellationToken cancellationToken)
     {
       throw new NotSupportedException("Centro firmware update is not supported by this data source.");
     }

@@ -41,7 +41,7 @@ namespace SolmeLix.LocalMemory
             }
 
             // setup saved setups storage
-            this.Trigger = new SolmeLix.LocalMemory.Configuration.Trigger.TriggerStorage(savedTriggerStoragePath: Path.Combine(LocalDirectory, "triggers.json"));
+            this.Trigger = new SolmeLix.LocalMemory.Configuration.Trigger.TriggerStorage(filePath: Path.Combine(LocalDirectory, "triggers.json"));
             // The settings file name is passed as the dirPath argument; SettingsManager uses it as
             // the full path of the file.
             this.Settings = new SolmeLix.LocalMemory.Settings.SettingsManager(Path.Combine(LocalDirectory, "settings.json"), baseMemoryReadOnly);

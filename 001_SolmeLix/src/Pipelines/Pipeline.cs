@@ -23,7 +23,7 @@ using SolmeLix.Transforms;
 using SolmeLix.Utils;
 using SolmeLix.Utils.Simulated;
 using SolmeLix.Utils.Trigno;
-using SolmeLix.Utils.TrignoConfiguration;
+using static SolmeLix.Utils.TrignoConfiguration;
 using Plugin.BLE.Abstractions.Contracts;
 using Stateless;
 using SolmeLix.LocalMemory.Configuration.TrignoSystem.Models.SensorInfoLocalMem;
@@ -616,7 +616,7 @@ public sealed class Pipeline
                             LinkComms[n].SendCommandWithReply(PACKET_TYPE.SOFT_RESET, 0, ret, out index);
 #pragma warning restore
                             Thread.Sleep(2000);
-                            if (LinkComms[n].SendCommandWithReply(PACKET_TYPE.PING, 0, ret, out index) != PACKET_ERROR_TYPE.SUCCESS)
+                            if (LinkComms[n].SendCommandWithReply(PACKET_TYPE.PING, 0, ret, out index) != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                             {
 #pragma warning disable
                                 LinkComms[n].SendCommandWithReply(PACKET_TYPE.SOFT_RESET, 0, ret, out index);

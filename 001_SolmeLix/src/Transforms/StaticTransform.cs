@@ -505,7 +505,7 @@ namespace SolmeLix.Transforms
             var transformData = CyclicDomain.CyclicCoActivation(cycles1, cycles2, type);
             // Only RootMeanSquare keeps microvolts; every other co-activation type is treated as
             // unitless.
-            Units transformUnits = type == CyclicDomain.CalculationType.RootMeanSquare ? Units.MicroVolt : Units.Nounit;
+            Units transformUnits = type == CyclicDomain.CalculationType.RootMeanSquare ? Units.MicroVolt : Units.UNKNOWN;
 
             return (transformData, transformUnits);
         }
@@ -515,7 +515,7 @@ namespace SolmeLix.Transforms
                 new List<List<double>>(){cycles1}, 
                 new List<List<double>>(){cycles2}, 
                 type);
-            Units transformUnits = type == CyclicDomain.CalculationType.RootMeanSquare ? Units.MicroVolt : Units.Nounit;
+            Units transformUnits = type == CyclicDomain.CalculationType.RootMeanSquare ? Units.MicroVolt : Units.UNKNOWN;
 
             // With one cycle per side, the result is expected to hold exactly one value.
             return (transformData[0], transformUnits);

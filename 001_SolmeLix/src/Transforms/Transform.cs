@@ -47,6 +47,20 @@ namespace SolmeLix.Transforms
                 new Byte[8]); //<-create random guid
         }
 
+        /// <summary>
+        /// Sets the channel counts up front; null keeps the fresh, empty input, output and
+        /// parent maps.
+        /// </summary>
+        protected Transform(int inputChans, int outputChans, Dictionary<Guid, Channel> inputs,
+            Dictionary<Guid, Channel> outputs, Dictionary<Guid, Guid[]> parentMap) : this()
+        {
+            mNumInputChans = inputChans;
+            mNumOutputChans = outputChans;
+            InputChans = inputs ?? InputChans;
+            OutputChans = outputs ?? OutputChans;
+            ChannelParentMap = parentMap ?? ChannelParentMap;
+        }
+
         internal void ConnectTransformManager(TransformManager tm)
         {
             mTransformManager = tm;
@@ -226,6 +240,15 @@ namespace SolmeLix.Transforms
             return (InputChans.Count == mNumInputChans && OutputChannels.Count == mNumOutputChans);
         }
         public virtual bool VerifyChanConfiguration()
+        {
+            return true;
+        }
+
+        /// <summary>
+        /// Checked by GenerateTopology once the channels are bound; transforms that depend on
+        /// their inputs' sample rate set themselves up here.
+        /// </summary>
+        public virtual bool VerifySampleRates()
         {
             return true;
         }

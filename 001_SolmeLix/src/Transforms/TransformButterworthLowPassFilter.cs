@@ -33,17 +33,16 @@ namespace SolmeLix.Transforms
         }
 
         /// <summary>
-        /// Filters the whole current ScaledSamples buffer. LostFrameFlag needs at least as many
+        /// Filters the whole current Samples buffer. LostFrameFlag needs at least as many
         /// entries as there are filtered samples.
         /// </summary>
         public override void ProcessData()
         {
-            List<double> orSamples = InputChannels[0].ScaledSamples;
-            double[] newSamples = Butterworth(InputChannels[0].ScaledSamples.ToArray(), _DeltaTimeInSec, _CutoffFrequency);
+            List<double> orSamples = InputChannels[0].Samples.ToList();
+            double[] newSamples = Butterworth(InputChannels[0].Samples.ToArray(), _DeltaTimeInSec, _CutoffFrequency);
             for (int i = 0; i < newSamples.Count(); i++)
             {
-                OutputChannels[0].AddSample(newSamples[i]);
-                OutputChannels[0].AddLostFrameFlag(InputChannels[0].LostFrameFlag[i]);
+                OutputChannels[0].AddSample(newSamples[i], InputChannels[0].LostFrameFlag[i]);
             }
         }
     }

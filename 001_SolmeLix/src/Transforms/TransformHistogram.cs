@@ -64,7 +64,7 @@ namespace SolmeLix.Transforms
         /// sample inside overlapping ranges counts once per range; for example, 7 with ranges
         /// (0,10) and (5,15) adds 2.
         /// </summary>
-        public int GetOccurrences(int channel, List<double> samples)
+        public int GetOccurrences(int channel, IReadOnlyList<double> samples)
         {
             int count = 0;
             List<TransformHistogramRange> temp = Ranges.Where(x => x.InputChannelIndex == channel).ToList();

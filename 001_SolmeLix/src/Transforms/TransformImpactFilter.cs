@@ -47,7 +47,7 @@ namespace SolmeLix.Transforms
         /// </summary>
         public override void ProcessData()
         {
-            List<double> samples = InputChannels[0].ScaledSamples;
+            List<double> samples = InputChannels[0].Samples.ToList();
 
             for (int i = 0; i < samples.Count; i++)
             {
@@ -59,8 +59,7 @@ namespace SolmeLix.Transforms
                 _LowPassFilter.Update(newSample);
                 double finalSample = _LowPassFilter.Value;
 
-                OutputChannels[0].AddSample(finalSample);
-                OutputChannels[0].AddLostFrameFlag(InputChannels[0].LostFrameFlag[i]);
+                OutputChannels[0].AddSample(finalSample, InputChannels[0].LostFrameFlag[i]);
             }
 
         }

@@ -478,6 +478,11 @@ namespace SolmeLix.Transforms
                     throw new TransformChainException("Error, channel configuration does not follow rules for transform");
                 }
 
+                if (!transform.VerifySampleRates())
+                {
+                    throw new TransformChainException("Error, input channels or sample rates do not suit the transform");
+                }
+
                 // Each pair is checked both ways, so a transform reading any channel another
                 // writes becomes its child, giving O(n^2) comparisons.
                 foreach (var transform2 in Transforms)

@@ -188,6 +188,22 @@ namespace SolmeLix.Utils
             return (Voltage << 8) | ChannelNumber;
         }
     }
+    /// <summary>
+    /// Arming and trigger settings that a data source's input configuration carries.
+    /// </summary>
+    public abstract class Triggers
+    {
+        public abstract bool Armed { get; }
+        public abstract bool OutputArmed { get; }
+        public abstract void Disarm();
+        public abstract void SetStart(bool trigger);
+        public abstract void SetStop(bool trigger);
+        public abstract void SetOutput(bool outputTriggerOn);
+        public abstract void SetInputTrigger(InputTrigger trigger);
+        public abstract void SetOutputTrigger(OutputTrigger starttrigger, OutputTrigger stoptrigger);
+        public abstract void SetEventMarkers(bool marker1, bool marker2);
+        public abstract void SetBeacons(BeaconSync beaconsync);
+    }
     public class TrignoTrigger : Triggers
     {
         public bool EventButton1;

@@ -42,6 +42,7 @@ namespace SolmeLix.Utils
         Milligrams,
         Milliseconds,
         Seconds,
-        UNKNOWN
+        UNKNOWN,
+        MicroVolt
     }
 }

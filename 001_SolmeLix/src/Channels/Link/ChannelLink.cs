@@ -9,20 +9,21 @@ namespace SolmeLix.Channels.Link
     public class ChannelLink : Channel
     {
         /// <summary>
-        /// The default samplesPerFrame of -1 and Variable timing mean the frame size is not fixed
-        /// unless the caller supplies one.
+        /// dataOut enables the channel, scaleFactor is the samples per frame and deltaX the frame
+        /// interval in seconds. The default scaleFactor of -1 and Variable timing mean the frame
+        /// size is not fixed unless the caller supplies one.
         /// </summary>
         internal ChannelLink(ChannelTypes type, Units unit, string channelName,
-            bool enableChannel = true, int samplesPerFrame = -1, double frameInterval = 1.0,
-            ChannelTiming channelTiming = ChannelTiming.Variable) : base(new ChannelMetaData() { }, 
-                unit, channelTiming, enableChannel)
+            bool dataOut = true, int scaleFactor = -1, double deltaX = 1.0,
+            ChannelTiming timing = ChannelTiming.Variable) : base(new ChannelMetaData() { }, 
+                unit, timing, dataOut)
         {
 
             this.Type = type;
             InternalName = channelName;
             Name = channelName;
-            SamplesPerFrame = samplesPerFrame;
-            FrameInterval = frameInterval;
+            SamplesPerFrame = scaleFactor;
+            FrameInterval = deltaX;
         }
 
         public override double GetScaledSample(double sample)

@@ -86,6 +86,7 @@ namespace SolmeLix.Channels.Simulated
             // The frame interval comes from the simulated source's millisecond interval converted
             // to seconds, so 10 ms gives 0.01.
             this.FrameInterval = (DataSources.SimulatedDataSource.mInterval / 1000.0);
+            SampleRate = SamplesPerFrame / FrameInterval;
 
             this.Unit = Unit;
 

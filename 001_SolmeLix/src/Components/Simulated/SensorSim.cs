@@ -6,8 +6,6 @@ using SolmeLix.Components;
 using SolmeLix.Exceptions;
 using SolmeLix.Channels;
 using SolmeLix.Channels.Simulated;
-using SolmeLix.EvrelixResponses.Responses;
-using SolmeLix.EvrelixResponses;
 using SolmeLix.Events;
 using SolmeLix.Frames;
 
@@ -20,7 +18,6 @@ namespace SolmeLix.Components.Simulated
     public class SensorSim : Component
     {
         public List<ChannelSim> SimChannels = new List<ChannelSim>();
-        public int PairNumber { get; set; }
 
         public SimCompConfig Configuration
         {
@@ -35,12 +32,12 @@ namespace SolmeLix.Components.Simulated
         }
 
         /// <summary>
-        /// Only SENSOR configurations are accepted; any other type throws before the base class
+        /// Only simulated configurations are accepted; any other type throws before the base class
         /// applies it.
         /// </summary>
         internal override void UpdateConfiguration(Configurations.ComponentConfig config)
         {
-            if (config.Type != ComponentType.SENSOR)
+            if (config.Type != ConfigType.Simulated)
             {
                 throw new ComponentException("Error, incorrect configuration applied to trigno sensor " );
             }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using SolmeLix.Channels;
 using SolmeLix.Channels.Link;
 using SolmeLix.Components;
-using SolmeLix.Evrelix.Drivers;
 using SolmeLix.Frames;
 using SolmeLix.Utils;
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using SolmeLix.Channels;
 using SolmeLix.Channels.Link;
 using SolmeLix.Components;
-using SolmeLix.Configuration;
-using SolmeLix.Evrelix.Drivers;
 using SolmeLix.Frames;
 using SolmeLix.Utils;
 using SolmeLix.Utils.TrignoLink;
@@ -24,7 +22,12 @@ namespace SolmeLix.Components.TrignoLink
             SR_20   = 0x0D,
             SR_30   = 0x0E,
             SR_40   = 0x0F,
-            SR_57   = 0x10
+            SR_57   = 0x10,
+            /// <summary>
+            /// Command byte that zeroes the sensor after a mode change (LinkUtils.SendBLECommand);
+            /// taken as the code after the sample rate commands.
+            /// </summary>
+            ZERO_COMMAND = 0x11
         }
 
         public AvantiMode Mode;

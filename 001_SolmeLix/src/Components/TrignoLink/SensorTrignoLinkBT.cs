@@ -4,7 +4,6 @@ using System.Linq;
 using SolmeLix.Channels;
 using SolmeLix.Channels.Link;
 using SolmeLix.Components;
-using SolmeLix.Evrelix.Drivers;
 using SolmeLix.Frames;
 using SolmeLix.Utils;
 using SolmeLix.Utils.TrignoLink;

@@ -50,42 +50,42 @@ namespace SolmeLix.Components.TrignoLink
 
     public enum CALIBRATION_VOLUME : byte
     {
-        L1,
-        L2,
-        L3,
-        L4,
-        L5,
-        L6,
-        L7,
-        L8,
-        L9,
-        L10,
+        _1_LITER,
+        _2_LITER,
+        _3_LITER,
+        _4_LITER,
+        _5_LITER,
+        _6_LITER,
+        _7_LITER,
+        _8_LITER,
+        _9_LITER,
+        _10_LITER,
     }
 
     public enum MASK_SIZE : byte
     {
-        Petite,
-        Extra_Small,
-        Small,
-        Medium,
-        Large
+        PETITE,
+        EXTRA_SMALL,
+        SMALL,
+        MEDIUM,
+        LARGE
     }
 
     public enum VENT_SIZE : byte
     {
         Small,
-        Medium,
-        Large,
+        MEDIUM,
+        LARGE,
         Extra_Large,
-        Resting
+        RESTING
     }
 
     public override byte LinkMode
         {
             get
             {
-                // Packs mask size into bits 4-6 and vent size into bits 0-2, e.g. Medium (3) and
-                // Resting (4) give 0x34.
+                // Packs mask size into bits 4-6 and vent size into bits 0-2, e.g. MEDIUM (3) and
+                // RESTING (4) give 0x34.
                 return (byte)((((byte)UserDefinedFields["Mask Size"] & 0b111) << 4) + ((byte)UserDefinedFields["Vent Size"] & 0b111));
             }
 
@@ -116,9 +116,9 @@ namespace SolmeLix.Components.TrignoLink
 			(Guid id, byte type, ulong MAC_Address, int deviceIndex, byte rssi)
 			: base(id, type, MAC_Address, deviceIndex, rssi)
 		{
-			UserDefinedFields.Add("Calibration Volume", CALIBRATION_VOLUME.L3);
-			UserDefinedFields.Add("Mask Size", MASK_SIZE.Medium);
-			UserDefinedFields.Add("Vent Size", VENT_SIZE.Resting);
+			UserDefinedFields.Add("Calibration Volume", CALIBRATION_VOLUME._3_LITER);
+			UserDefinedFields.Add("Mask Size", MASK_SIZE.MEDIUM);
+			UserDefinedFields.Add("Vent Size", VENT_SIZE.RESTING);
 			UserDefinedFields.Add("Weight", 62f);
 		}
 

@@ -2,36 +2,22 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Signals.Platforms;
 
 using SolmeLix.Pipelines;
 using SolmeLix.Exceptions;
 
-using SolmeLix.Sources;
 using SolmeLix.Channels;
-using SolmeLix.Filters;
 using SolmeLix.Events;
 
 using SolmeLix.Utils;
 using SolmeLix.Frames;
-using SolmeLix.Copiers;
 using SolmeLix.Components;
-using SolmeLix.Processors;
-using SolmeLix.Buffers.Sensor;
-using SolmeLix.Processors.TrignoRf;
-using SolmeLix.Buffers.Pipeline;
 
-using SolmeLix.Trigger;
-using SolmeLix.Processors.Base;
-using SolmeLix.DataTransforms;
 using SolmeLix.Configurations;
 
 using System.Collections.Concurrent;
 using SolmeLix.Contracts;
-using SolmeLix.Processors.Contracts;
-using SolmeLix.Buffers.Pipeline.Events;
 using SolmeLix.Channels.Trigno;
-using SolmeLix.Buffers.Managers;
 using Stateless.Graph;
 using SolmeLix.Configurations.Component;
 using SolmeLix.Components.TrignoRf;
@@ -99,6 +85,46 @@ namespace SolmeLix.Components.TrignoRf
         }
 
         public bool IsSelected { get; set; } = false;
+
+        /// <summary>
+        /// The window of samples of the current channel that ParseFrames sends on.
+        /// </summary>
+        internal int startSample;
+        internal int stopSample;
+
+        /// <summary>
+        /// Selects the mode with this name in Configuration.SampleModes.
+        /// </summary>
+        public void SelectSampleMode(string mode)
+        {
+            if (!Configuration.AvailableSampleModes.TryGetValue(mode, out var number))
+            {
+                ApiTrace.Message($"Sample mode {mode} is not available on {FriendlyName}");
+                return;
+            }
+            SelectSampleMode(number);
+        }
+
+        public void SelectSampleMode(int mode)
+        {
+            SelectSampleMode(mode, Configuration.DigitalOutput0, Configuration.DigitalOutput1);
+        }
+
+        /// <summary>
+        /// Makes the mode and digital outputs current and rebuilds the channels from them. A mode
+        /// the sensor type lacks leaves the current one in place.
+        /// </summary>
+        public void SelectSampleMode(int mode, bool dio0, bool dio1)
+        {
+            if (!Configuration.SelectMode(mode))
+            {
+                ApiTrace.Message($"Sample mode {mode} is not available on {FriendlyName}");
+                return;
+            }
+            Configuration.DigitalOutput0 = dio0;
+            Configuration.DigitalOutput1 = dio1;
+            LoadConfiguration();
+        }
 
         internal override void UpdateConfiguration(ComponentConfig config)
         {

@@ -3,12 +3,7 @@ using System.Linq;
 using SolmeLix.Utils;
 using SolmeLix.Channels;
 using SolmeLix.Frames;
-using SolmeLix.ExtensionMethods;
-using SolmeLix.Component;
-using SolmeLix.BaseProperties;
 using SolmeLix.Configurations.Component;
-using static SolmeLix.Adapters.Adapter;
-using SolmeLix.Adapters;
 
 #nullable enable
 

@@ -74,7 +74,7 @@ namespace SolmeLix.DataConverters.Models
         internal override IEnumerable<double> ConvertDroppedSamples(IEnumerable<double> samples) =>
             Enumerable.Repeat(DROPPED_SAMPLE_VALUE, samples.Count());
 
-        internal override List<(double timeValue, double value)> ConvertSamples(
+        internal override List<(double time, double value)> ConvertSamples(
             int concatenatedFrameIndex,
             int frameConcatenationLength,
             double startTriggerTimeSeconds,

@@ -31,14 +31,14 @@ namespace SolmeLix.LocalMemory.BaseMemory
         {
             try
             {
-                SensorInfo[] sensors = _systemStateStorage.Read()
+                TrignoSensorInfo[] sensors = _systemStateStorage.Read()
                     .Sensors
                     .Select(s => s.ToApi())
                     .ToArray();
 
                 // A false return only means InitialRead has not yet created the device's pairing
                 // dictionary; the list is still kept.
-                if (!rfds.mDeviceMemory.AssertComponentInformation(rfds.mTrignoComms[DEVICE_INDEX].GetHashCode(), sensors))
+                if (!rfds.mDeviceMemoryManager.AssertComponentInformation(rfds.mTrignoComms[DEVICE_INDEX].GetHashCode(), sensors))
                 {
                     ApiTrace.Message("Failed to assert API device memory");
                 }
@@ -55,7 +55,7 @@ namespace SolmeLix.LocalMemory.BaseMemory
             {
                 // Rebuilds the list from the pairing dictionary, so entries only set through
                 // AssertComponentInformation and never merged into it are not saved.
-                var system = new SolmeLix.LocalMemory.Configuration.TrignoSystem.Models.TrignoSystemState(rfds.mDeviceMemory.RetrieveComponentInformation(
+                var system = new SolmeLix.LocalMemory.Configuration.TrignoSystem.Models.TrignoSystemState(rfds.mDeviceMemoryManager.RetrieveComponentInformation(
                             rfds.mTrignoComms[DEVICE_INDEX].GetHashCode()));
 
                 _systemStateStorage.Write(system);

@@ -1,5 +1,3 @@
-using SolmeLix.LocalMemory.Settings.Models;
-
 namespace SolmeLix.LocalMemory.Settings
 {
     public interface ISettings

@@ -1,6 +1,5 @@
 using System;
 using SolmeLix.LocalMemory.Settings.Storage.File;
-using SolmeLix.LocalMemory.Configuration.StorageVersions;
 using SolmeLix.LocalMemory.Settings.Storage.Models;
 
 using SolmeLix.Utils;

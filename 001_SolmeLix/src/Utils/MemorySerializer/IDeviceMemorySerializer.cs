@@ -1,5 +1,4 @@
 using SolmeLix.Utils.Trigno;
-using SolmeLix.Utils.Extensions;
 using SolmeLix.Utils.Trigno.MemoryManager;
 using System.Runtime.CompilerServices;
 

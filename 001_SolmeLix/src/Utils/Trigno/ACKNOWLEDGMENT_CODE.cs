@@ -1,8 +1,4 @@
 using SolmeLix.Channels;
-using SolmeLix.Components.Bundles;
-using static SolmeLix.Utils.Trigno.TrignoConstants;
-using SolmeLix.Utils.Trigno.EventFramework;
-using SolmeLix.Utils.Extensions;
 using System.Buffers.Binary;
 
 namespace SolmeLix.Utils.Trigno

@@ -10,7 +10,7 @@ namespace SolmeLix.Utils.Trigno
 	/// status code and never throws for a failed call, so callers have to check that value
 	/// themselves.
 	/// </summary>
-	class SLUSBXpressDLL_WIN
+	class SLUSBXpressDLL
 	{
 		//
 		// USB.NET DLL wrapper for SiLabs USBXpress-based SLUsb devices
@@ -22,7 +22,7 @@ namespace SolmeLix.Utils.Trigno
 		/// capacity sets the size of the buffer the native side writes into.
 		/// </summary>
 		[DllImport("SiUSBXp.dll", EntryPoint = "SI_GetProductString")] // Get the product string of connected devices.
-		public static extern int SI_GetProductString(uint dwDeviceNum, StringBuilder lpvDeviceString, uint dwFlags);
+		public static extern int SI_GetProductString(int dwDeviceNum, StringBuilder lpvDeviceString, uint dwFlags);
 		/// <summary>
 		/// The handle comes back through the ref argument and stays open until it is passed to
 		/// SI_Close.

@@ -63,10 +63,7 @@ namespace SolmeLix.Utils.TrignoBt
                 {
                     case 1:
                         {
-                            // Reading chunk[i - 1] assumes byte 0 was in the same chunk. When a
-                            // frame header straddles two chunks, i is 0 and this index is out of
-                            // range.
-                            tmp = chunk[i - 1];
+                            tmp = mOriginalData[0];
                             tmp = (UInt16)(tmp << 8);
                             tmp = (UInt16)(tmp + chunk[i]);
                             tmp = (UInt16)(tmp & 0x3FF);

@@ -1,4 +1,3 @@
-using SolmeLix.Pipeline.WirelessAvanti;
 using SolmeLix.Utils.Trigno;
 using System;
 using System.Diagnostics;

@@ -630,12 +630,12 @@ namespace SolmeLix.Utils.TrignoCentro
                 data[0] |= 2;
             }
             data[1] = (byte)triggers.InTrigger.Type;
-            if (triggers.InTrigger.Type != TrignoInTrigger.TRIGGER_TYPE.DISABLED)
+            if (triggers.InTrigger.Type != InputTrigger.InputTriggerType.DISABLED)
             {
                 data[2] = triggers.InTrigger.ChannelA.GetTriggerChannelSettings();
-                // Channel B is sent only for trigger types ordered at or below BETWEEN_A_RISING,
-                // so this check depends on the order of the enum members.
-                if (triggers.InTrigger.Type <= TrignoInTrigger.TRIGGER_TYPE.BETWEEN_A_RISING)
+                // Channel B is sent only for the two-channel trigger types, ordered at or below
+                // A_B_EVENT_MARKING, so this check depends on the order of the enum members.
+                if (triggers.InTrigger.Type <= InputTrigger.InputTriggerType.A_B_EVENT_MARKING)
                 {
                     data[3] = triggers.InTrigger.ChannelB.GetTriggerChannelSettings();
                 }
@@ -644,7 +644,7 @@ namespace SolmeLix.Utils.TrignoCentro
                 data[6] = triggers.InTrigger.PulseAfterStop;
             }
             data[7] = (byte)triggers.StartOutTrigger.Type;
-            if (triggers.StartOutTrigger.Type != TrignoOutTrigger.TRIGGER_TYPE.DISABLED)
+            if (triggers.StartOutTrigger.Type != OutputTrigger.OutputTriggerType.DISABLED)
             {
                 // The pulse duration is sent as the low 3 bytes of the big-endian int, so values
                 // must fit in 24 bits (at most 16777215).
@@ -653,7 +653,7 @@ namespace SolmeLix.Utils.TrignoCentro
             }
 
             data[12] = (byte)triggers.StopOutTrigger.Type;
-            if (triggers.StopOutTrigger.Type != TrignoOutTrigger.TRIGGER_TYPE.DISABLED)
+            if (triggers.StopOutTrigger.Type != OutputTrigger.OutputTriggerType.DISABLED)
             {
                 Buffer.BlockCopy(BitConverter.GetBytes(triggers.StopOutTrigger.PulseDuration).Reverse().ToArray(), 1, data, 13, 3);
                 data[16] = triggers.StopOutTrigger.Channel.GetTriggerChannelSettings();

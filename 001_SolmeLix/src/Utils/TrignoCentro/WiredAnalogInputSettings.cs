@@ -50,11 +50,16 @@ namespace SolmeLix.Utils.TrignoCentro
             
         }
 
+        /// <summary>
+        /// Zero and V2 are the names AeroBase gives to codes 0 (V1) and 2 (V1_25).
+        /// </summary>
         public enum OutputGain : byte
         {
             V1 = 0,
             V1_375,
-            V1_25
+            V1_25,
+            Zero = V1,
+            V2 = V1_25
         }
 
         /// <summary>

@@ -8,7 +8,6 @@ using SolmeLix.Components;
 using SolmeLix.Configurations;
 using SolmeLix.Components.TrignoLink;
 using static SolmeLix.Utils.TrignoConfiguration;
-using SolmeLix.Components.TrignoCentro;
 
 namespace SolmeLix.Utils.TrignoLink
 {
@@ -37,8 +36,8 @@ namespace SolmeLix.Utils.TrignoLink
 
             if (linkComm.IsType(Trigno.TRIGNO_TYPE.LINK))
             {
-                PACKET_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.GET_LINK_CONFIGURATION, 0, configByte, out bytesExpected, true, true);
-                if (result != PACKET_RESULT.OK)
+                BaseComms.SEND_COMMAND_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.GET_LINK_CONFIGURATION, 0, configByte, out bytesExpected, true, true);
+                if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 {
                     ApiTrace.Message("Could not acquire dongle status.");
                     return
@@ -100,8 +99,8 @@ namespace SolmeLix.Utils.TrignoLink
 
             if (linkComm.IsType(Trigno.TRIGNO_TYPE.LINK))
             {
-                PACKET_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.SET_LINK_CONFIGURATION, 1, configByte, out bytesExpected);
-                if (result != PACKET_RESULT.OK)
+                BaseComms.SEND_COMMAND_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.SET_LINK_CONFIGURATION, 1, configByte, out bytesExpected);
+                if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 {
                     ApiTrace.Message("Could not acquire dongle status.");
                     return
@@ -131,8 +130,8 @@ namespace SolmeLix.Utils.TrignoLink
             {
                 if (mode == TrignoConfiguration.LINK_TRANSMISSION_MODE.ANT)
                 {
-                    PACKET_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.GET_ANT_CONFIGURATION, 0, configByte, out bytesExpected);
-                    if (result != PACKET_RESULT.OK)
+                    BaseComms.SEND_COMMAND_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.GET_ANT_CONFIGURATION, 0, configByte, out bytesExpected);
+                    if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                     {
                         ApiTrace.Message("Could not acquire dongle status.");
                         return
@@ -141,8 +140,8 @@ namespace SolmeLix.Utils.TrignoLink
                 }
                 else
                 {
-                    PACKET_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.GET_BLE_CONFIGURATION, 0, configByte, out bytesExpected);
-                    if (result != PACKET_RESULT.OK)
+                    BaseComms.SEND_COMMAND_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.GET_BLE_CONFIGURATION, 0, configByte, out bytesExpected);
+                    if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                     {
                         ApiTrace.Message("Could not acquire dongle status.");
                         return
@@ -193,14 +192,14 @@ namespace SolmeLix.Utils.TrignoLink
             }
 
             //Sends the command to the base unit with the frequency values to use
-            PACKET_RESULT result;
+            BaseComms.SEND_COMMAND_RESULT result;
             int bytesExpected;
 
             byte[] outputBuffer = new byte[5]; //5 because the channel map is 40 bits, i.e. 5 bytes
             activeChannelFrequenciesArray.CopyTo(outputBuffer, 0);
 
             result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.SET_BLE_CHANNEL_MAP, 5, outputBuffer, out bytesExpected);
-            if (result != PACKET_RESULT.OK)
+            if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
             {
                 ApiTrace.Message("Invalid BLE channel map. Could not set the radio frequencies used to transfer BLE data on Trigno Link.");
                 return false;
@@ -224,10 +223,10 @@ namespace SolmeLix.Utils.TrignoLink
             byte[] activeChannelFrequenciesArray = new byte[5];
             int bytesExpected;
 
-            PACKET_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.GET_BLE_CHANNEL_MAP, 0, activeChannelFrequenciesArray, out bytesExpected);
+            BaseComms.SEND_COMMAND_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.GET_BLE_CHANNEL_MAP, 0, activeChannelFrequenciesArray, out bytesExpected);
             // A failed read is only logged. The 40 entries are still decoded from whatever the
             // buffer holds.
-            if (result != PACKET_RESULT.OK)
+            if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 ApiTrace.Message("Error. Could not get the radio frequencies used to transfer BLE data on Trigno Link.");
 
             int aux = 0;
@@ -276,11 +275,11 @@ namespace SolmeLix.Utils.TrignoLink
             }
 
             //Sends the command to the base unit with the frequency values to use
-            PACKET_RESULT result;
+            BaseComms.SEND_COMMAND_RESULT result;
             int bytesExpected;
 
             result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.SET_BLE_CHANNEL_MAP, 5, setListValues, out bytesExpected);
-            if (result != PACKET_RESULT.OK)
+            if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
             {
                 ApiTrace.Message("Invalid BLE channel map. Could not set the radio frequencies used to transfer BLE data on Trigno Link.");
                 return false;
@@ -310,8 +309,8 @@ namespace SolmeLix.Utils.TrignoLink
                 Array.Resize(ref sensorId, 2);
                 Array.Reverse(sensorId);
                 Buffer.BlockCopy(sensorId, 0, inputBuffer, 1, sensorId.Length);
-                PACKET_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.CONFIGURE_ANT, 3, inputBuffer, out bytesExpected);
-                if (result != PACKET_RESULT.OK)
+                BaseComms.SEND_COMMAND_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.CONFIGURE_ANT, 3, inputBuffer, out bytesExpected);
+                if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 {
                     ApiTrace.Message("Invalid ANT sensor configuration, could not select sensor.");
                     return (int)Sensor.CONNECT_RESULT.ERROR;
@@ -331,8 +330,8 @@ namespace SolmeLix.Utils.TrignoLink
                 Array.Reverse(macAddress);
                 Buffer.BlockCopy(macAddress, 0, inputBuffer, 1, 6);
                 inputBuffer[7] = (byte)(sensor as SensorTrignoLinkBT).DeviceType;
-                PACKET_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.CONNECT_TO_BLE_SENSOR, 8, inputBuffer, out bytesExpected);
-                if (result != PACKET_RESULT.OK)
+                BaseComms.SEND_COMMAND_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.CONNECT_TO_BLE_SENSOR, 8, inputBuffer, out bytesExpected);
+                if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 {
                     ApiTrace.Message("Invalid BLE sensor configuration, could not select sensor.");
                     return (int)Sensor.CONNECT_RESULT.ERROR;
@@ -345,7 +344,7 @@ namespace SolmeLix.Utils.TrignoLink
                 // failure also ends the loop, and outputBuffer[0] is then returned as it stands.
                 while (readingFrames) {
                     var packetType = new PACKET_TYPE();
-                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != PACKET_RESULT.OK)
+                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                     {
                         ApiTrace.Message("Error reading frame, data collection stopping for Trigno Link unit.");
                         readingFrames = false;
@@ -383,8 +382,8 @@ namespace SolmeLix.Utils.TrignoLink
                 Array.Resize(ref sensorId, 2);
                 Array.Reverse(sensorId);
                 Buffer.BlockCopy(sensorId, 0, inputBuffer, 1, sensorId.Length);
-                PACKET_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.REMOVE_ANT_SENSOR, 3, inputBuffer, out bytesExpected);
-                if (result != PACKET_RESULT.OK)
+                BaseComms.SEND_COMMAND_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.REMOVE_ANT_SENSOR, 3, inputBuffer, out bytesExpected);
+                if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 {
                     ApiTrace.Message("Invalid ANT sensor, could not reset sensor state.");
                     return false;
@@ -400,8 +399,8 @@ namespace SolmeLix.Utils.TrignoLink
                 Array.Resize(ref macAddress, 6);
                 Array.Reverse(macAddress);
                 Buffer.BlockCopy(macAddress, 0, inputBuffer, 0, macAddress.Length);
-                PACKET_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.DISCONNECT_FROM_BLE_SENSOR, 6, inputBuffer, out bytesExpected);
-                if (result != PACKET_RESULT.OK)
+                BaseComms.SEND_COMMAND_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.DISCONNECT_FROM_BLE_SENSOR, 6, inputBuffer, out bytesExpected);
+                if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 {
                     ApiTrace.Message("Invalid BLE sensor, could not reset sensor state.");
                     return false;
@@ -444,8 +443,8 @@ namespace SolmeLix.Utils.TrignoLink
             inputBuffer[6] = (byte)d;
 
 
-            PACKET_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.CONFIGURE_AVANTI_BOARD, 7, inputBuffer, out bytesExpected);
-            if (result != PACKET_RESULT.OK)
+            BaseComms.SEND_COMMAND_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.CONFIGURE_AVANTI_BOARD, 7, inputBuffer, out bytesExpected);
+            if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 ApiTrace.Message("Was unable to set the synchronize the Link with Trigno");
         }
 
@@ -469,8 +468,8 @@ namespace SolmeLix.Utils.TrignoLink
                 Buffer.BlockCopy(macAddress, 0, inputBuffer, 1, macAddress.Length);
                 //Vent size command,
                 Buffer.BlockCopy(new byte[] { (byte)((byte)(btSensor as SensorTrignoLinkVO2).VentSize + 0x05) }, 0, inputBuffer, 0, 1);
-                PACKET_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.SEND_COMMAND_TO_BLE_SENSOR, 7, inputBuffer, out bytesExpected);
-                if (result != PACKET_RESULT.OK)
+                BaseComms.SEND_COMMAND_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.SEND_COMMAND_TO_BLE_SENSOR, 7, inputBuffer, out bytesExpected);
+                if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 {
                     ApiTrace.Message("Could not send command to BLE sensor.");
                     return false;
@@ -484,7 +483,7 @@ namespace SolmeLix.Utils.TrignoLink
                     var packetType = new PACKET_TYPE();
                     // A read failure is only logged and the loop keeps reading, so it ends only
                     // after a BLE_COMMAND_RESULT frame.
-                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != PACKET_RESULT.OK)
+                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                     {
                         ApiTrace.Message("Trigno Link sensor mode not changed properly.");
                     }
@@ -508,7 +507,7 @@ namespace SolmeLix.Utils.TrignoLink
                 //Mask Command
                 Buffer.BlockCopy(new byte[] { (byte)((byte)(btSensor as SensorTrignoLinkVO2).MaskSize + 0x0A) }, 0, inputBuffer, 0, 1);
                 result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.SEND_COMMAND_TO_BLE_SENSOR, 7, inputBuffer, out bytesExpected);
-                if (result != PACKET_RESULT.OK)
+                if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 {
                     ApiTrace.Message("Could not send command to BLE sensor.");
                     return false;
@@ -518,7 +517,7 @@ namespace SolmeLix.Utils.TrignoLink
                 while (readingFrames)
                 {
                     var packetType = new PACKET_TYPE();
-                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != PACKET_RESULT.OK)
+                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                     {
                         ApiTrace.Message("Trigno Link sensor mode not changed properly.");
                     }
@@ -538,7 +537,7 @@ namespace SolmeLix.Utils.TrignoLink
                 //Calibration Command
                 Buffer.BlockCopy(new byte[] { (byte)((byte)(btSensor as SensorTrignoLinkVO2).CalibrationVolume + 0x0F) }, 0, inputBuffer, 0, 1);
                 result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.SEND_COMMAND_TO_BLE_SENSOR, 7, inputBuffer, out bytesExpected);
-                if (result != PACKET_RESULT.OK)
+                if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 {
                     ApiTrace.Message("Could not send command to BLE sensor.");
                     return false;
@@ -548,7 +547,7 @@ namespace SolmeLix.Utils.TrignoLink
                 while (readingFrames)
                 {
                     var packetType = new PACKET_TYPE();
-                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != PACKET_RESULT.OK)
+                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                     {
                         ApiTrace.Message("Trigno Link sensor mode not changed properly.");
                     }
@@ -568,7 +567,7 @@ namespace SolmeLix.Utils.TrignoLink
                 //Exit Calibration Mode
                 Buffer.BlockCopy(new byte[] { 0x20 }, 0, inputBuffer, 0, 1);
                 result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.SEND_COMMAND_TO_BLE_SENSOR, 7, inputBuffer, out bytesExpected);
-                if (result != PACKET_RESULT.OK)
+                if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 {
                     ApiTrace.Message("Could not send command to BLE sensor.");
                     return false;
@@ -578,7 +577,7 @@ namespace SolmeLix.Utils.TrignoLink
                 while (readingFrames)
                 {
                     var packetType = new PACKET_TYPE();
-                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != PACKET_RESULT.OK)
+                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                     {
                         ApiTrace.Message("Trigno Link sensor mode not changed properly.");
                     }
@@ -606,8 +605,8 @@ namespace SolmeLix.Utils.TrignoLink
                 Buffer.BlockCopy(macAddress, 0, inputBuffer, 1, macAddress.Length);
                 // Moticon and Moxy sensors send their LinkMode byte directly as the command code.
                 Buffer.BlockCopy(new byte[] { btSensor.LinkMode }, 0, inputBuffer, 0, 1);
-                PACKET_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.SEND_COMMAND_TO_BLE_SENSOR, 7, inputBuffer, out bytesExpected);
-                if (result != PACKET_RESULT.OK)
+                BaseComms.SEND_COMMAND_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.SEND_COMMAND_TO_BLE_SENSOR, 7, inputBuffer, out bytesExpected);
+                if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 {
                     ApiTrace.Message("Could not send command to BLE sensor.");
                     return false;
@@ -619,7 +618,7 @@ namespace SolmeLix.Utils.TrignoLink
                 {
                     var packetType = new PACKET_TYPE();
 
-                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != PACKET_RESULT.OK)
+                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                     {
                         ApiTrace.Message("Trigno Link sensor mode not changed properly.");
                     }
@@ -645,8 +644,8 @@ namespace SolmeLix.Utils.TrignoLink
                 // The Avanti mode value is the command code. Its result only ends the wait, and
                 // zeroing is sent either way.
                 Buffer.BlockCopy(new byte[] { (byte)(int)(btSensor as SensorTrignoLinkAvanti).Mode }, 0, inputBuffer, 0, 1);
-                PACKET_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.SEND_COMMAND_TO_BLE_SENSOR, 7, inputBuffer, out bytesExpected);
-                if (result != PACKET_RESULT.OK)
+                BaseComms.SEND_COMMAND_RESULT result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.SEND_COMMAND_TO_BLE_SENSOR, 7, inputBuffer, out bytesExpected);
+                if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 {
                     ApiTrace.Message("Could not send command to BLE sensor.");
                     return false;
@@ -657,7 +656,7 @@ namespace SolmeLix.Utils.TrignoLink
                 while (readingFrames)
                 {
                     var packetType = new PACKET_TYPE();
-                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != PACKET_RESULT.OK)
+                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                     {
                         ApiTrace.Message("Trigno Link sensor mode not changed properly.");
                     }
@@ -683,9 +682,9 @@ namespace SolmeLix.Utils.TrignoLink
                 Array.Resize(ref macAddress, 6);
                 Array.Reverse(macAddress);
                 Buffer.BlockCopy(macAddress, 0, inputBuffer, 1, macAddress.Length);
-                Buffer.BlockCopy(new byte[] { (byte)(int)SensorTrignoLinkAvanti.SENSOR_MODE.ZERO_COMMAND }, 0, inputBuffer, 0, 1);
+                Buffer.BlockCopy(new byte[] { (byte)(int)SensorTrignoLinkAvanti.AvantiMode.ZERO_COMMAND }, 0, inputBuffer, 0, 1);
                 result = linkComm.SendCommandWithReply(Trigno.PACKET_TYPE.SEND_COMMAND_TO_BLE_SENSOR, 7, inputBuffer, out bytesExpected);
-                if (result != PACKET_RESULT.OK)
+                if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 {
                     ApiTrace.Message("Could not send command to BLE sensor.");
                     return false;
@@ -696,7 +695,7 @@ namespace SolmeLix.Utils.TrignoLink
                 while (readingFrames)
                 {
                     var packetType = new PACKET_TYPE();
-                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != PACKET_RESULT.OK)
+                    if (linkComm.ReadFrame(out packetType, out bytesExpected, outputBuffer) != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                     {
                         ApiTrace.Message("Trigno Link sensor mode not changed properly.");
                     }
@@ -746,8 +745,8 @@ namespace SolmeLix.Utils.TrignoLink
                         return false;
                     // Sent without waiting for a reply, through the comm chosen by the component's
                     // DeviceIdx. DeviceIdx must be a valid index into linkComms.
-                    PACKET_RESULT result = linkComms[component.DeviceIdx].SendCommand(Trigno.PACKET_TYPE.SEND_COMMAND_TO_BLE_SENSOR, 7, inputBuffer);
-                    if (result != PACKET_RESULT.OK)
+                    BaseComms.SEND_COMMAND_RESULT result = linkComms[component.DeviceIdx].SendCommand(Trigno.PACKET_TYPE.SEND_COMMAND_TO_BLE_SENSOR, 7, inputBuffer);
+                    if (result != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                     {
                         ApiTrace.Message("Could not send command to BLE sensor.");
                         return false;

@@ -4,12 +4,8 @@ using System.Linq;
 using SolmeLix.Configurations.Component;
 using SolmeLix.Configurations;
 using SolmeLix.Channels;
-using SolmeLix.Filters;
 using SolmeLix.Utils;
-using SolmeLix.ExtensionMethods;
-using static SolmeLix.Adapters.Adapter;
 using SolmeLix.Frames;
-using SolmeLix.Sensors.Trigno.Legacy;
 
 namespace SolmeLix.Components.TrignoRf.Legacy
 {

@@ -2,7 +2,7 @@ using SolmeLix.Utils.MemorySerializer;
 using System.Collections.Generic;
 using System.Linq;
 using SolmeLix.Components.TrignoLink;
-using SolmeLix.Utils.TrignoConfiguration;
+using static SolmeLix.Utils.TrignoConfiguration;
 
 namespace SolmeLix.Utils.Trigno.MemoryManager
 {
@@ -54,10 +54,10 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
 
             int count = 0;
             // Order follows the dictionary's enumeration, so positions in the array are not tied
-            // to segment or index numbers.
+            // to segment or index numbers. Bit 7 of DeviceType is the BLE flag, passed as IsBLE.
             foreach (LinkSensorMemoryEntry memoryEntry in MemoryComponentInformation[deviceHashCode].Values)
             {
-                ComponentInformation[deviceHashCode][count] = new LinkSensorInfo(memoryEntry.SID, memoryEntry.Name, memoryEntry.ChannelNames, memoryEntry.IsSelected, memoryEntry.IsBLE, memoryEntry.DeviceType, memoryEntry.IsLocked, memoryEntry.Mode, memoryEntry.SegmentNumber, memoryEntry.IndexNumber);
+                ComponentInformation[deviceHashCode][count] = new LinkSensorInfo(memoryEntry.SID, memoryEntry.Name, memoryEntry.ChannelNames, memoryEntry.IsSelected, memoryEntry.IsBLE, (byte)(memoryEntry.DeviceType & 0x7F), memoryEntry.IsLocked, memoryEntry.Mode, memoryEntry.SegmentNumber, memoryEntry.IndexNumber);
                 count++;
             }
             return true;

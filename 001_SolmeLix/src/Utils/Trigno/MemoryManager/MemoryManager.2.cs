@@ -13,7 +13,6 @@ using SolmeLix.Events;
 using SolmeLix.Pipelines;
 using SolmeLix.Exceptions;
 
-using Signals.Core;
 
 using Plugin.BLE.Abstractions.Contracts;
 

@@ -1,17 +1,8 @@
-using SolmeLix.AnalogOutput;
-using SolmeLix.Generics;
 using SolmeLix.Channels;
-using SolmeLix.Components.DeltoidRf;
-using SolmeLix.Components.TrignoAvanti;
 using SolmeLix.Components.TrignoRf;
 using SolmeLix.EvrelixDevices;
 using SolmeLix.Events;
 using SolmeLix.Exceptions;
-using SolmeLix.Packets;
-using SolmeLix.Response.InfoRequests;
-using SolmeLix.Response.TrignoRfRequests;
-using SolmeLix.Response.TrignoRfSettingRequests;
-using SolmeLix.Utils.CheckSum;
 using SolmeLix.Utils.MemorySerializer;
 using System;
 using System.Collections.Generic;
@@ -288,7 +279,7 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
             ApiTrace.Message("Writing memory, do not close the program or unplug your Trigno system.");
             // The whole flash is erased first, so every segment, including device info and count,
             // must be rewritten below. A failed erase returns false with MarkedForUpdate left set.
-            if (device.EraseFlash() != ErrorType.NONE)
+            if (device.EraseFlash() != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
             {
                 return false;
             }

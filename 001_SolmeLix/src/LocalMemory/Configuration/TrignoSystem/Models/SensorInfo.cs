@@ -9,7 +9,7 @@ namespace SolmeLix.LocalMemory.Configuration.TrignoSystem.Models
     /// </summary>
     internal class SensorInfo : IVersionedModel
     {
-        public SensorInfo(SolmeLix.Utils.Trigno.MemoryManager.SensorInfo sensor) : this(sensor.SID, 
+        public SensorInfo(SolmeLix.Utils.Trigno.MemoryManager.TrignoSensorInfo sensor) : this(sensor.SID, 
             sensor.Name,
             sensor.ChannelNames,
             sensor.StickerNumber,
@@ -81,13 +81,19 @@ namespace SolmeLix.LocalMemory.Configuration.TrignoSystem.Models
 
         public int IndexNumber { get; }
 
-        public SolmeLix.Utils.Trigno.MemoryManager.SensorInfo ToApi()
+        /// <summary>
+        /// This record holds no selection flag or pair number: the sensor comes back selected, with
+        /// pair number -1.
+        /// </summary>
+        public SolmeLix.Utils.Trigno.MemoryManager.TrignoSensorInfo ToApi()
         {
-            return new SolmeLix.Utils.Trigno.MemoryManager.SensorInfo(SensorId, 
+            return new SolmeLix.Utils.Trigno.MemoryManager.TrignoSensorInfo(SensorId, 
                 SensorName,
                 ChannelNames,
+                true,
                 StickerNumber,
                 SlotNumber,
+                -1,
                 ModeNumber,
                 IsDio0Enabled,
                 IsDio1Enabled,

@@ -12,7 +12,7 @@ namespace SolmeLix.LocalMemory.Configuration.TrignoSystem.Models
         public TrignoSystemState() : this(new List<SensorInfo>())
         {
         }
-        public TrignoSystemState(SolmeLix.Utils.Trigno.MemoryManager.SensorInfo[] sensors)
+        public TrignoSystemState(SolmeLix.Utils.Trigno.MemoryManager.TrignoSensorInfo[] sensors)
             : this(sensors.Select(s => new SensorInfo(s)).ToList())
         {
         }

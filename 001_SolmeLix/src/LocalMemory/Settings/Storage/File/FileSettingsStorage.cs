@@ -1,6 +1,7 @@
 using SolmeLix.LocalMemory.Configuration.Json;
 using SolmeLix.LocalMemory.Settings.Storage.Json;
 using SolmeLix.LocalMemory.Settings.Storage.Models;
+using Newtonsoft.Json;
 
 namespace SolmeLix.LocalMemory.Settings.Storage.File
 {
@@ -19,7 +20,8 @@ namespace SolmeLix.LocalMemory.Settings.Storage.File
         public FileSettingsStorage(string filePath)
         {
             _filePath = filePath;
-            _reader = new Utf8JsonFileReader<BaseMemorySettingsModel>(filePath);
+            _reader = new Utf8JsonFileReader<BaseMemorySettingsModel>(filePath,
+                new JsonSerializerSettings { Converters = { new BaseMemorySettingsJsonConverter() } });
         }
 
         #endregion
@@ -35,7 +37,7 @@ namespace SolmeLix.LocalMemory.Settings.Storage.File
             }
 
             // The default file is written indented so people can read it.
-            var writer = new Utf8JsonFileWriter<BaseMemorySettingsModel>(_filePath, indentFormatting: true);
+            var writer = new Utf8JsonFileWriter<BaseMemorySettingsModel>(_filePath, useIndentedFormatting: true);
             writer.Write(new BaseMemorySettingsModel());
         }
 

@@ -1,5 +1,4 @@
 using SolmeLix.LocalMemory.Configuration.Json;
-using SolmeLix.LocalMemory.Configuration.StorageVersions;
 using SolmeLix.LocalMemory.Settings.Storage.Models;
 using System;
 

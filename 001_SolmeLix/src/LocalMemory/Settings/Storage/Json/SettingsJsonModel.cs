@@ -26,5 +26,7 @@ namespace SolmeLix.LocalMemory.Settings.Storage.Json
         public int Version { get; set; } = CURRENT_VERSION;
 
         public bool IsBaseMemoryEnabled { get; set; } = true;
+
+        public bool IsBaseMemoryReadOnly { get; set; }
     }
 }

@@ -1,5 +1,4 @@
 using SolmeLix.LocalMemory.Configuration.Json;
-using SolmeLix.LocalMemory.Settings.Models.V1;
 using SolmeLix.LocalMemory.Settings.Storage;
 using Newtonsoft.Json;
 

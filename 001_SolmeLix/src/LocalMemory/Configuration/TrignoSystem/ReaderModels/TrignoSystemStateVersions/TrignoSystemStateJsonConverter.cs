@@ -13,7 +13,7 @@ namespace SolmeLix.LocalMemory.Configuration.TrignoSystem.ReaderModels.TrignoSys
             switch (modelVersion)
             {
                 case 1:
-                    return new TrignoSystemStateV1();
+                    return new ReaderModels.TrignoSystemStateV1();
                 default:
                     throw GetUnknownVersionException(modelVersion);
             }

@@ -1,0 +1,12 @@
+namespace Signals.Filters;
+
+/// <summary>
+/// The band a filter lets through.
+/// </summary>
+public enum PassType
+{
+    LowPass,
+    HighPass,
+    BandPass,
+    BandStop
+}

@@ -1,0 +1,9 @@
+namespace Signals.Utilities;
+
+/// <summary>
+/// How a cycle is resampled to another length.
+/// </summary>
+public enum ResampleType
+{
+    Linear
+}

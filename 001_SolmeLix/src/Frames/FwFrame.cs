@@ -117,9 +117,9 @@ namespace SolmeLix.Frames
 
             // Each fold adds the high part back into the low byte; three passes absorb every carry
             // for the sums this loop produces.
-            returnValue = (byte)((returnValue >> 8) + (returnValue & 0xFF));
-            returnValue = (byte)((returnValue >> 8) + (returnValue & 0xFF));
-            returnValue = (byte)((returnValue >> 8) + (returnValue & 0xFF));
+            returnValue = (returnValue >> 8) + (returnValue & 0xFF);
+            returnValue = (returnValue >> 8) + (returnValue & 0xFF);
+            returnValue = (returnValue >> 8) + (returnValue & 0xFF);
 
             returnValue ^= 0xFF;
 

@@ -14,6 +14,11 @@ internal abstract class VersionedJsonReadConverter<TLatestModel> : JsonConverter
     /// </summary>
     public override TLatestModel ReadJson(JsonReader reader, Type objectType, TLatestModel existingValue, bool hasExistingValue, JsonSerializer serializer)
     {
+        // A part the writer left out is stored as null and reads back as null.
+        if (reader.TokenType == JsonToken.Null)
+        {
+            return default;
+        }
         JObject jObject = JObject.Load(reader);
         // A missing Version field makes this cast fail, since a null token cannot become int.
         var modelVersion = (int)jObject["Version"];

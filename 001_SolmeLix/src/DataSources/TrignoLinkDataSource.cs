@@ -605,7 +605,7 @@ namespace SolmeLix.DataSources
                             var concattedBytes = new byte[incompleteBytes.Length + incompleteCount];
                             Array.Copy(incompleteBytes, 0, concattedBytes, 0, incompleteBytes.Length);
                             Array.Copy(buf, 11, concattedBytes, incompleteBytes.Length, incompleteCount);
-                            if (sLen - (11 + incompleteCount) > 0)
+                            if (sLen - (11 + incompleteCount) >= 0)
                             {
                                 // Shifts the rest of the payload down over the consumed bytes so
                                 // the code below can keep reading from offset 11; sLen is

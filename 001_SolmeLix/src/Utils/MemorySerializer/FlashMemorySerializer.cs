@@ -161,9 +161,9 @@ namespace SolmeLix.Utils.MemorySerializer
                     bool dio0 = (data[7 + offset] & 0x08) == 0x08;
                     bool dio1 = (data[7 + offset] & 0x04) == 0x04;
                     bool dio6 = (data[7 + offset] & 0x02) == 0x02;
-                    // qFlag is overwritten by each non-empty record, so it ends holding the last
-                    // such record's quarantine bit; empty records leave it unchanged.
-                    qFlag = (data[7 + offset] & 0x01) == 0x01;
+                    // qFlag is set when any record is quarantined; reading never clears it.
+                    bool quarantined = (data[7 + offset] & 0x01) == 0x01;
+                    qFlag |= quarantined;
                     entries[i] = new TrignoSensorMemoryEntry(
                         sid,
                         "",
@@ -177,7 +177,7 @@ namespace SolmeLix.Utils.MemorySerializer
                         mode, dio0,
                         dio1,
                         dio6,
-                        qFlag);
+                        quarantined);
                 }
             }
 

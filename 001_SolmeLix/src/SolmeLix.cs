@@ -25,7 +25,7 @@ namespace SolmeLix
     internal class FrameQueue
     {
         /// <summary>
-        /// Decided once, when the queue is built, from the first pipeline's active data sources.
+        /// Decided once, when the queue is built, from the consumer's pipeline's active data sources.
         /// Later changes to the sources are not seen by the queue.
         /// </summary>
         private struct ConsumerActiveDatasourceFlags
@@ -82,7 +82,7 @@ namespace SolmeLix
         /// FrameThroughput should be between 1 and Size. A larger value makes Shift clear the whole
         /// window each time.
         /// </summary>
-        public FrameQueue(int FrameThroughput)
+        public FrameQueue(int FrameThroughput, Pipelines.Pipeline pipeline)
         {
             this.FT = FrameThroughput;
             Q = new List<Frames.FwFrame>[Size];
@@ -95,9 +95,9 @@ namespace SolmeLix
             // source active it also stays true.
             bool AnalogOnly = true;
 
-            foreach (var DS in Pipelines.PipelineController.Instance.PipelineIds[0].mDataSources)
+            foreach (var DS in pipeline.mDataSources)
             {
-                if (Pipelines.PipelineController.Instance.PipelineIds[0].GetActiveDataSources().Contains(DS.Key))
+                if (pipeline.GetActiveDataSources().Contains(DS.Key))
                 {
                     if (DS.Key == EvrelixDevices.SourceType.TRIGNO_RF)
                     {
@@ -112,7 +112,7 @@ namespace SolmeLix
                 }
             }
 
-            ConsumerActiveDS = new ConsumerActiveDatasourceFlags(Pipelines.PipelineController.Instance.PipelineIds[0].GetActiveDataSources().Contains(EvrelixDevices.SourceType.TRIGNO_RF), Pipelines.PipelineController.Instance.PipelineIds[0].GetActiveDataSources().Contains(EvrelixDevices.SourceType.TRIGNO_LINK), AnalogOnly);
+            ConsumerActiveDS = new ConsumerActiveDatasourceFlags(pipeline.GetActiveDataSources().Contains(EvrelixDevices.SourceType.TRIGNO_RF), pipeline.GetActiveDataSources().Contains(EvrelixDevices.SourceType.TRIGNO_LINK), AnalogOnly);
 
             EventQ = new Dictionary<uint, List<Transforms.EventData>>();
         }
@@ -364,7 +364,7 @@ namespace SolmeLix
                 }
             }
 
-            FrameQueue FrameQ = new FrameQueue(mFrameThroughput);
+            FrameQueue FrameQ = new FrameQueue(mFrameThroughput, Utils.PortableIoc.Instance.Resolve<Pipelines.Pipeline>(mId));
 
             foreach (var item in Utils.PortableIoc.Instance.Resolve<Pipelines.Pipeline>(mId).GetActiveDataSources())
             {

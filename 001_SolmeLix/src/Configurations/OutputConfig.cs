@@ -25,7 +25,7 @@ namespace SolmeLix.Configurations
 
         /// <summary>
         /// The ids at the top of the output's ancestry, in the order they are reached. An id that
-        /// was never mapped is its own top parent.
+        /// was never mapped, or is mapped to itself (raw data), is its own top parent.
         /// </summary>
         public IReadOnlyList<Guid> GetTopParent(Guid id)
         {
@@ -38,7 +38,7 @@ namespace SolmeLix.Configurations
 
             foreach (var parent in parents)
             {
-                foreach (var top in GetTopParent(parent))
+                foreach (var top in parent == id ? new List<Guid> { id } : GetTopParent(parent))
                 {
                     if (!tops.Contains(top))
                     {

@@ -437,11 +437,11 @@ public sealed class Pipeline
 
             mConfigurations[typeToApply] = dsConfig;
 
-            // If no source has been chosen, this defaults to RF alone, even when the configuration
-            // being applied belongs to another source.
+            // If no source has been chosen, the source this configuration belongs to becomes the
+            // only active one.
             if (mActiveSources.Count == 0)
             {
-                mActiveSources = new List<SourceType> { SourceType.TRIGNO_RF };
+                mActiveSources = new List<SourceType> { typeToApply };
             }
 
             // Each active source gets the configuration stored under its own DSType. This assumes

@@ -216,6 +216,8 @@ namespace SolmeLix.Transforms
         {
             // grab the distinct DAGS that need to be executed for this round...
             var allDags = transformManager.GetDistinctDags();
+            // Samples left by an earlier ProcessStaticTransforms call must not join the first frame.
+            transformManager.FlushTransforms();
             
             // I should have a list of tasks to clear in parallel...
             // and then once one dag is done... send it back ....
@@ -354,10 +356,11 @@ namespace SolmeLix.Transforms
             // First clear, then go ahead and update the channels with the correct data...
             foreach (var transformChannel in transformManager.Transforms.SelectMany(m=>m.InputChannels))
             {
-                // Unlike the frame overload, every input channel id must be a key in data, or the
-                // lookup throws.
+                // As in the frame overload, only channels with a key in data take samples; the
+                // later stages of a chain are fed by the stages before them.
                 transformChannel.ClearSamples();
-                transformChannel.AddSamples(data[transformChannel.Id]);
+                if (data.ContainsKey(transformChannel.Id))
+                    transformChannel.AddSamples(data[transformChannel.Id]);
             }
 
             await Task.Run(() =>

@@ -35,10 +35,9 @@ namespace SolmeLix.Transforms
         /// <param name="outputGUIDs"></param>
         public override void ConfigureTransform(List<Channel> transformInputChans, List<Guid> outputGUIDs)
         {
-            // Custom ids are used when the id count is a multiple of 3, including zero; with an
-            // empty list the loop below would index past the end, so callers must pass ids or the
-            // loop must not see custom set.
-            bool custom = (outputGUIDs.Count % 3 == 0);
+            // Custom ids are used when the id count is a non-zero multiple of 3; an empty list
+            // gives fresh ids.
+            bool custom = (outputGUIDs.Count > 0 && outputGUIDs.Count % 3 == 0);
 
             if (!Initialized)
             {

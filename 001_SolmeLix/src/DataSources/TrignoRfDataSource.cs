@@ -168,6 +168,8 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
           var lbl = "Base";
           if (mTrignoComms[x].IsType(TRIGNO_TYPE.LITE))
             lbl = "Dongle";
+          else if (mTrignoComms[x].IsType(TRIGNO_TYPE.CENTRO))
+            lbl = "Centro";
 
           if (mTrignoComms[x].SendCommandWithReply(PACKET_TYPE.GET_UNIQUE_SERIAL_NUMBER, 0, fwBuf, out var cnt, false, false, false) != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
           {

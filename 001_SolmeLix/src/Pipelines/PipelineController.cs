@@ -48,11 +48,11 @@ namespace SolmeLix.Pipelines
         public void AddPipeline(IEvrelixDevice dev, string localMemoryOverride = "", bool baseMemoryReadOnly = false)
         {
             var tmp = new Pipeline(dev, localMemoryOverride, baseMemoryReadOnly);
-            // Unlicensed pipelines throw before anything is recorded, so neither the list nor the
-            // container changes.
+            // Unlicensed pipelines, and ids already registered, throw before anything is recorded,
+            // so neither the list nor the container changes.
             if (!tmp.VerifyLicense()) throw new PipelineException("Error, product not licensed.");
-            mPipelineIds.Add(dev.PipelineIdentifier);
             PortableIoc.Instance.Register<Pipeline>(x => tmp, dev.PipelineIdentifier);
+            mPipelineIds.Add(dev.PipelineIdentifier);
         }
 
         public void RemovePipeline(int idx)

@@ -109,8 +109,8 @@ namespace Aero.PipeLine {
         }
 
         /// <summary>
-        /// No range check here. Channel 0, or a frequency other than 37, 74 or 148, only fails
-        /// later, in GetSyncOutput when a Centro pipeline is configured.
+        /// No range check here. Channel 0, or an enabled sync at a frequency other than 37, 74 or
+        /// 148, only fails later, in GetSyncOutput when a Centro pipeline is configured.
         /// </summary>
         public void SetSyncOutput(bool isEnabled, byte channel, bool is5Volts, uint frequency)
         {
@@ -251,10 +251,9 @@ namespace Aero.PipeLine {
                     // The stop output gets a pulse duration of 10000, while the start output keeps
                     // the default of -1.
                     var stopOutput = GetOutputTrigger(stopOutputTriggerConfig, 10000);
-                    // GetSyncOutput throws on an unsupported frequency even when sync is disabled,
-                    // because the default frequency of 0 is not mapped. Every Centro setup
-                    // therefore needs SetSyncOutput with 37, 74 or 148.
-                    config.SetCentroTrigger(GetInputTrigger(), startOutput, stopOutput, false, false, GetSyncOutput());
+                    // A disabled sync output is sent as a disabled beacon; only an enabled one needs
+                    // a frequency GetSyncOutput maps (37, 74 or 148).
+                    config.SetCentroTrigger(GetInputTrigger(), startOutput, stopOutput, false, false, syncOutputConfig.IsEnabled ? GetSyncOutput() : new BeaconSync());
                     config.Trigger.SetStart(startInputTriggerConfig.IsEnabled);
                     config.Trigger.SetStop(stopInputTriggerConfig.IsEnabled);
                     config.Trigger.SetOutput(true);
@@ -421,7 +420,7 @@ namespace Aero.PipeLine {
                     str.AppendLine($"{labels[i]}: state:{getState(configs[i].IsEnabled)}");
             }
             if(syncOutputConfig.IsEnabled)
-                str.AppendLine($"Sync Output: state:{getState(syncOutputConfig.IsEnabled)}, voltage: {getVoltage(syncOutputConfig.Is5V)}, frequency: {syncOutputConfig.Frequency}, channel: {syncOutputConfig.Channel}");
+                str.AppendLine($"Sync Output: state:{getState(syncOutputConfig.IsEnabled)}, voltage: {getVoltage(syncOutputConfig.Is5V)}, frequency: {syncOutputConfig.Frequency}, channel: {syncOutputConfig.Channel+1}");
             else
                 str.AppendLine($"Sync Output: state:{getState(syncOutputConfig.IsEnabled)}");
             return str.ToString();

@@ -426,7 +426,7 @@ namespace Aero.TrignoComms
             //Get Trigno RF data source and you can designate the name of the instance.
             deviceBase.SetDebugOutputStream(Console.WriteLine);
 
-            DeviceSource = deviceBase.GetDataSource(SourceType.SIMULATED, "Evrelix Pipeline");
+            DeviceSource = deviceBase.GetDataSource(SourceType.SIMULATED, "Evrelix Sim Pipeline");
 
             //Set key and license
             DeviceSource.Key = key;
@@ -484,7 +484,7 @@ namespace Aero.TrignoComms
         /// </summary>
         public void SetTrigger(bool isEnabled, byte channel, bool is5Volts, bool isRisingEdge, byte triggerType)
         {
-            if (GetPipelineState() == Pipeline.ProcessState.Armed)
+            if (this.dataPipe != null && GetPipelineState() == Pipeline.ProcessState.Armed)
             {
                 ResetPipeline();
             }
@@ -981,9 +981,9 @@ namespace Aero.TrignoComms
         {
             try
             {
-                // Casting an undefined byte to an enum does not throw in C#, so this catch never
-                // runs for values outside the enum. An invalid count is only caught later, by the
-                // checks that use it.
+                // Casting an undefined byte to an enum does not throw in C#, so a count outside
+                // the enum is refused first.
+                if (!Enum.IsDefined((WiredAnalogInputSettings.NumberOfChannelsAndSampleRate)numChannels)) throw new ArgumentOutOfRangeException(nameof(numChannels));
                 _analogInputSettings.mChannelSettings = (WiredAnalogInputSettings.NumberOfChannelsAndSampleRate)numChannels;
             }
             catch (Exception)
@@ -1338,10 +1338,10 @@ namespace Aero.TrignoComms
             var component = sensorList.GetComponent(num);
             SelectedSensor = component.Id;
             // Sensors that are already Allocated are not selected again. The selection is async
-            // void and is not awaited.
+            // void and is not awaited. Link sensors go to the Link manager, which holds them.
             if (component.State != SelectionState.Allocated)
             {
-                await RFPipeline.TrignoRfManager.SelectComponentAsync(component);
+                await (component is SensorTrignoLink ? RFPipeline.TrignoLinkManager : (IManager)RFPipeline.TrignoRfManager).SelectComponentAsync(component);
             }
         }
 

@@ -249,10 +249,9 @@ namespace Aero.TrignoComms
         /// <returns>The component at the sensor index.</returns>
         public Component GetComponent(int sensorIndex)
         {
-            // This reads the RF count without checking whether TRIGNO_RF is a source type, while
-            // GetComponents only includes RF sensors when it is. GetSensorCount uses the same
-            // count, so indexes agree with it.
-            int numRFSensors = Pipeline.TrignoRfManager.Components.Count;
+            // Uses the same RF count as GetSensorCount (0 without an RF source), so indexes agree
+            // with it and with GetComponents.
+            int numRFSensors = GetRFSensorCount();
 
             // The combined index puts RF sensors first, then Link sensors. With 3 RF and 2 Link
             // sensors, index 4 maps to Link component 1. A negative index falls into the RF
@@ -300,7 +299,7 @@ namespace Aero.TrignoComms
         /// <returns>Returns the number of sensors connected.</returns>
         public int GetSensorCount()
         {
-            var numRFSensors = Pipeline.TrignoRfManager.Components.Count;
+            var numRFSensors = GetRFSensorCount();
             var numLinkSensors = IsLinkConnected() ? Pipeline.TrignoLinkManager.Components.Count : 0;
             return numRFSensors + numLinkSensors;
         }
@@ -311,7 +310,7 @@ namespace Aero.TrignoComms
         /// <returns>Returns the number of sensors connected.</returns>
         public int GetRFSensorCount()
         {
-            return Pipeline.TrignoRfManager.Components.Count;
+            return Pipeline.GetDataSourceTypes().Contains(SourceType.TRIGNO_RF) ? Pipeline.TrignoRfManager.Components.Count : 0;
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using SolmeLix.EvrelixDevices;
+using static SolmeLix.Utils.Trigno.TrignoConstants;
 
 namespace SolmeLix.Utils
 {
@@ -32,8 +33,6 @@ namespace SolmeLix.Utils
             public int AnchorSensorTime;
             public uint LastFrame;
         }
-
-        internal const int FRAME_MICROSECONDS = 13500;
 
         public static TimeAlignmentUtility Instance { get; private set; } = new TimeAlignmentUtility();
 

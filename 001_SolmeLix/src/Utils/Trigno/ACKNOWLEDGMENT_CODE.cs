@@ -1,4 +1,5 @@
 using SolmeLix.Channels;
+using static SolmeLix.Utils.Trigno.TrignoConstants;
 using System.Buffers.Binary;
 
 namespace SolmeLix.Utils.Trigno

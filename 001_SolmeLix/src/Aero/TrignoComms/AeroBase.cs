@@ -983,7 +983,10 @@ namespace Aero.TrignoComms
             {
                 // Casting an undefined byte to an enum does not throw in C#, so a count outside
                 // the enum is refused first.
-                if (!Enum.IsDefined((WiredAnalogInputSettings.NumberOfChannelsAndSampleRate)numChannels)) throw new ArgumentOutOfRangeException(nameof(numChannels));
+                if (!Enum.IsDefined((WiredAnalogInputSettings.NumberOfChannelsAndSampleRate)numChannels))
+                {
+                    throw new ArgumentOutOfRangeException(nameof(numChannels));
+                }
                 _analogInputSettings.mChannelSettings = (WiredAnalogInputSettings.NumberOfChannelsAndSampleRate)numChannels;
             }
             catch (Exception)

@@ -256,6 +256,20 @@ public class TransformTests
         Assert.Equal(new[] { 10.0 }, Assert.Single(whole).Data);
         Assert.Equal(new[] { 6.0 }, Assert.Single(joined).Data);
         Assert.Equal(new[] { 2.0, 2 }, perFrame);
+
+        // One channel feeding two sets, 6 frames in 2 chunks of 3: 3x - 2, and the moving RMS
+        // over 20 Hz x 0.1 s = two samples.
+        var shared = Inputs(1, 20)[0];
+        var line = new TransformSet(shared, new List<Transform> { new TransformScale(3), new TransformOffset(-2f) });
+        var moving = new TransformSet(shared, new List<Transform> { new WindowedRMS() });
+        statics.ConfigureStaticTransforms(new List<TransformSet> { line, moving });
+        var chunks = Frames(6, 1, n => n + 1).Chunk(3)
+            .Select(c => c.Select(f => new Dictionary<Guid, (ushort, List<double>)> { [shared.Id] = (0, f.ToList()) }).ToArray());
+        var outputs = statics.ProcessStaticTransformsEnumerableChunks(chunks).SelectMany(c => c).SelectMany(q => q).ToList();
+
+        IEnumerable<double> Of(TransformSet s) => outputs.Where(d => d.Id == s.GetFinalOutputChannels()[0].Id).SelectMany(d => d.Data);
+        Assert.Equal(new[] { 1.0, 4, 7, 10, 13, 16 }, Of(line));
+        Near(new[] { 1, Math.Sqrt(2.5), Math.Sqrt(6.5), Math.Sqrt(12.5), Math.Sqrt(20.5), Math.Sqrt(30.5) }, Of(moving));
     }
 
     [Fact]

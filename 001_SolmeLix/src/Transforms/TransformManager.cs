@@ -169,9 +169,6 @@ namespace SolmeLix.Transforms
         /// <returns>a List of transform ids for each independent dag</returns>
         public List<(List<Transform> transforms, List<Channel> hinputs, List<Channel> boutputs)> GetDistinctDags()
         {
-            // ToDictionary throws on a repeated key, so this fails if two transforms read the same
-            // input channel.
-            var chanNeeded = Transforms.SelectMany(m => m.InputChannels).ToDictionary(chan => chan.Id);
             var transforms = Transforms.ToDictionary(t => t.NodeId);
 
             var channelsToTransforms = new Dictionary<Guid, List<Transform>>();

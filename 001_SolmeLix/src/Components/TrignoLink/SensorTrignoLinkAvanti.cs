@@ -24,8 +24,8 @@ namespace SolmeLix.Components.TrignoLink
             SR_40   = 0x0F,
             SR_57   = 0x10,
             /// <summary>
-            /// Command byte that zeroes the sensor after a mode change (LinkUtils.SendBLECommand);
-            /// taken as the code after the sample rate commands.
+            /// Command byte that zeroes the sensor after a mode change (LinkUtils.SendBLECommand),
+            /// the code after the sample rate commands.
             /// </summary>
             ZERO_COMMAND = 0x11
         }

@@ -322,6 +322,8 @@ namespace SolmeLix.Utils.Trigno
                         return READ_FRAME_RESULT.SUCCESS;
                     }
                 }
+                else if (got == header.Length)
+                    ReadRaw(new byte[size], 0, size, stream);
             } while (skipInvalid && timer.ElapsedMilliseconds <= mReadTimeout);
             return READ_FRAME_RESULT.INVALID_BYTES;
         }

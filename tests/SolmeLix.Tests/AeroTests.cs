@@ -228,18 +228,27 @@ public class AeroTests
     }
 
     /// <summary>
-    /// Puts the test pipeline where LoadDataSource puts the one AddPipeline made (that call is
-    /// licence-checked), streams one added sensor, polls its samples and stops.
+    /// An AeroBase whose simulated pipeline is the test pipeline, where LoadDataSource puts the
+    /// one AddPipeline made (that call is licence-checked).
     /// </summary>
-    [Fact]
-    public void SimulatedSensorIsStreamedPolledAndStopped()
+    private static AeroBase SimAero(TestPipeline test)
     {
-        using var test = new TestPipeline(SourceType.SIMULATED);
         var aero = new AeroBase();
         foreach (var (field, value) in new (string, object)[] { ("SimPipeline", test.Pipeline), ("TransformManager", test.Pipeline.TransformManager), ("SimPipeIdx", PipelineController.Instance.PipelineIds.IndexOf(test.Pipeline)) })
         {
             typeof(AeroBase).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(aero, value);
         }
+        return aero;
+    }
+
+    /// <summary>
+    /// Streams one added sensor, polls its samples and stops.
+    /// </summary>
+    [Fact]
+    public void SimulatedSensorIsStreamedPolledAndStopped()
+    {
+        using var test = new TestPipeline(SourceType.SIMULATED);
+        var aero = SimAero(test);
         foreach (var (name, handler) in new[] { ("CollectionDataReady", "CollectionDataReadySim"), ("CollectionComplete", "CollectionCompleteSim") })
         {
             var e = typeof(Pipeline).GetEvent(name);
@@ -260,5 +269,24 @@ public class AeroTests
         Assert.NotEmpty(samples);
         Assert.Equal(0, samples.Count % 26);
         Assert.All(samples, v => Assert.InRange(v, -1, 1));
+    }
+
+    [Fact]
+    public void SimDataOnAnOffPipelineScansArmsAndGivesTheConstants()
+    {
+        using var test = new TestPipeline(SourceType.SIMULATED);
+        var aero = SimAero(test);
+        var sensor = new SensorSim(Guid.NewGuid()) { PairNumber = 1 };
+        aero.AddSimComponent(sensor);
+        test.Pipeline.TrignoSimulatedManager.AddSimulatedChannel(new SimChanConfig { SignalType = Utils.Simulated.SignalType.Constant, ConstantValue = new List<object> { 4, 5 } }, sensor);
+        Assert.Equal(Pipeline.ProcessState.Off, test.Pipeline.CurrentState);
+        // A scan that takes its time: getSimData configures only once it has ended.
+        test.Pipeline.PipelineScanCompleted += (s, e) => Thread.Sleep(300);
+
+        var data = aero.getSimData();
+        PortableIoc.Instance.Unregister<SimDsConfig>("");
+
+        Assert.Equal(new[] { 4.0, 5 }, Assert.Single(data));
+        Assert.Equal(Pipeline.ProcessState.Armed, test.Pipeline.CurrentState);
     }
 }

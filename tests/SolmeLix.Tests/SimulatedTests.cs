@@ -68,26 +68,34 @@ public class SimulatedTests
     {
         using var test = new TestPipeline(SourceType.SIMULATED);
         var p = test.Pipeline;
-        await Arm(p, new SimDsConfig(), Constant(1));
+        Assert.True(p.TrignoSimulatedManager.AddSimulatedChannel(Constant(-0.75)));
+        var repeating = new SimChanConfig { SignalType = SignalType.UserDefined, SamplesPerFrame = 3, ConstantValue = new List<object> { 1, 2.5, -4 } };
+        await Arm(p, new SimDsConfig(), Constant(1), repeating);
         p.RunTime = 10;
 
-        // Run waits 5 s at most, so the 10 s run can only have ended by the Stop.
-        var stopped = await Run(p, async () =>
+        // Stopped from the handler after frame 5. Run waits 5 s at most, so the 10 s run can
+        // only have ended by the Stop.
+        Task<bool> stopping = null;
+        EventHandler<ComponentDataReadyEventArgs> stop = (s, e) =>
         {
-            await Task.Delay(100);
-            Assert.Equal(Pipeline.ProcessState.Running, p.CurrentState);
-            Assert.True(await p.Stop());
-        });
+            if (e.Data.Any(f => f.FrameNumber == 5))
+                stopping = p.Stop();
+        };
+        p.CollectionDataReady += stop;
+        var stopped = await Run(p);
+        p.CollectionDataReady -= stop;
+        Assert.True(await stopping);
         Assert.True(stopped.Done.CollectionSuccessful);
-        Assert.NotEmpty(stopped.Frames);
         Assert.Equal(Enumerable.Range(0, stopped.Frames.Count).Select(k => (uint)k), stopped.Frames.Select(f => f.FrameNumber));
+        // Every frame, the last ones after the Stop too, holds both sensors' samples whole.
+        Assert.All(stopped.Frames, f => Assert.Equal(new[] { 2, 2, 3 }, f.SensorData.SelectMany(d => d.ChannelData).Select(c => c.Data.Count).Order()));
         Assert.Equal(Pipeline.ProcessState.Armed, p.CurrentState);
 
-        // 4 batches count 0.054 s, 5 count 0.0675 s > 0.06.
-        p.RunTime = 0.06;
+        // 14 batches count 0.189 s, 15 count 0.2025 s > 0.2.
+        p.RunTime = 0.2;
         var timed = await Run(p);
         Assert.True(timed.Done.CollectionSuccessful);
-        Assert.Equal(5, timed.Frames.Count);
+        Assert.Equal(15, timed.Frames.Count);
     }
 
     [Fact]
@@ -97,8 +105,11 @@ public class SimulatedTests
         var p = test.Pipeline;
         var path = Path.Combine(test.Dir, "run.shpf");
         WriteShpf(path, 2, 3, 5);
+        // The file has channels 0 and 1: channel 2 is refused and leaves no sensor behind.
+        Assert.False(p.TrignoSimulatedManager.AddSimulatedChannel(new SimChanConfig { SignalType = SignalType.SHPF, ShpfPath = path, ShpfChannel = 2 }));
         Assert.True(p.TrignoSimulatedManager.AddSimulatedChannel(new SimChanConfig { SignalType = SignalType.SHPF, ShpfPath = path, ShpfChannel = 1 }));
         Assert.True(await p.Scan());
+        Assert.Single(p.TrignoSimulatedManager.Components);
 
         Assert.True(new SimLine(p.TransformManager, p, PipelineController.Instance.PipelineIds.IndexOf(p)).ConfigurePipeline());
         PortableIoc.Instance.Unregister<SimDsConfig>("");
@@ -190,10 +201,10 @@ public class SimulatedTests
     }
 
     /// <summary>
-    /// Starts a run, awaits whileRunning, and waits up to 5 s for the end: the events in order,
-    /// the frames and the completion.
+    /// Starts a run and waits up to 5 s for the end: the events in order, the frames and the
+    /// completion.
     /// </summary>
-    private static async Task<(List<string> Log, List<FrameData> Frames, CollectionCompleteEvent Done)> Run(Pipeline p, Func<Task> whileRunning = null)
+    private static async Task<(List<string> Log, List<FrameData> Frames, CollectionCompleteEvent Done)> Run(Pipeline p)
     {
         var log = new List<string>();
         var frames = new List<FrameData>();
@@ -206,7 +217,6 @@ public class SimulatedTests
         p.CollectionComplete += complete;
 
         Assert.True(await p.Start());
-        await (whileRunning?.Invoke() ?? Task.CompletedTask);
         var result = await done.Task.WaitAsync(TimeSpan.FromSeconds(5));
 
         p.CollectionStarted -= started;

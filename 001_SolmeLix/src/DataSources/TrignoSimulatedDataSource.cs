@@ -35,6 +35,7 @@ namespace SolmeLix.DataSources
         private readonly Dictionary<uint, List<EventData>> mStaticEvents = new Dictionary<uint, List<EventData>>();
         private int mFrameConcatenation = 1;
         private volatile bool mRun;
+        private Task mReading = Task.CompletedTask;
 
         public SimulatedDataSource(string pipelineId) : base("Simulated", pipelineId)
         {
@@ -89,14 +90,15 @@ namespace SolmeLix.DataSources
 
         /// <summary>
         /// Builds a channel from config and adds it to comp, or to a new sensor added to this
-        /// source when comp is null. False when the SHPF file gives no such channel.
+        /// source when comp is null. False when the SHPF file gives no such channel; a new sensor
+        /// is then not added.
         /// </summary>
         public bool AddSimulatedChannel(SimChanConfig config, SensorSim comp = null)
         {
-            if (comp == null)
+            var made = comp == null;
+            if (made)
             {
                 comp = new SensorSim(Guid.NewGuid()) { PairNumber = mSensors.Count + 1 };
-                AddComponent(comp);
             }
 
             ChannelSim chan;
@@ -134,6 +136,10 @@ namespace SolmeLix.DataSources
             }
 
             comp.SimChannels.Add(chan);
+            if (made)
+            {
+                AddComponent(comp);
+            }
             return true;
         }
 
@@ -244,9 +250,15 @@ namespace SolmeLix.DataSources
         /// until the token, StopReadFrames, SimulationTime or the end of an SHPF channel. The
         /// queue is shared by all sources and is completed once at the end.
         /// </summary>
-        internal override async Task ReadFrames(BlockingCollection<FwFrame> outputQueue,
+        internal override Task ReadFrames(BlockingCollection<FwFrame> outputQueue,
                                     Dictionary<string, (string, string)> outOfDateSensors,
                                     CancellationTokenSource cts)
+        {
+            mReading = Stream(outputQueue, cts);
+            return mReading;
+        }
+
+        private async Task Stream(BlockingCollection<FwFrame> outputQueue, CancellationTokenSource cts)
         {
             mRun = true;
             var sensors = Components.Where(c => c.State == SelectionState.Allocated).ToList();
@@ -295,10 +307,13 @@ namespace SolmeLix.DataSources
             (builders.FirstOrDefault() ?? new SimFrameBuilder(Guid.Empty, outputQueue)).EndFrameProcess();
         }
 
+        /// <summary>
+        /// Returns once the read loop has ended, its last frame written for every sensor.
+        /// </summary>
         internal override Task StopReadFrames()
         {
             mRun = false;
-            return Task.CompletedTask;
+            return Task.WhenAny(mReading);
         }
 
         /// <summary>

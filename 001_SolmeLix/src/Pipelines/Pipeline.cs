@@ -981,9 +981,9 @@ public sealed class Pipeline
         foreach (var source in mActiveSources)
             if (mDataSources.ContainsKey(source))
                 await mDataSources[source].StopReadFrames();
-        // The token is cancelled only after each reader has been asked to stop, which lets the
-        // consumer and the readers finish on their own first.
-        cts.Cancel();
+        // The token is cancelled only after each reader's StopReadFrames has returned, and only
+        // while the queue is open: a completed queue lets the consumer take its last frames.
+        if (!mFrameQueue.IsAddingCompleted) cts.Cancel();
         mTransformManager.ClearTransformData();
     }
 

@@ -682,9 +682,7 @@ namespace Aero.TrignoComms
             if (SimPipeline.CurrentState.ToString() == "Off")
             {
 
-                // Scan is not awaited here, so ConfigurePipeline can run before the scan has
-                // finished.
-                SimPipeline.Scan();
+                SimPipeline.Scan().Wait();
                 SimLine pipeline = new SimLine(TransformManager, SimPipeline, SimPipeIdx);
 
                 pipeline.ConfigurePipeline();

@@ -8,10 +8,10 @@ namespace SolmeLix.Configurations.Component
     /// <summary>
     /// The sample modes of one Trigno RF sensor type and the mode selected on it. The catalogue
     /// below holds the mode names the sensor classes select, attributes that the channel classes
-    /// accept (samples per 13.5 ms frame, bits per sample, ranges) and, per mode, the packets per frame
-    /// (the bandwidth, one of TrignoHwManager.TypeToBW) and the payload bytes per packet, which
-    /// hold the bits LoadConfiguration lays out. Mode numbers follow RfSampleConfigurations where
-    /// it names the layout; the others follow its last member.
+    /// accept (samples per 13.5 ms frame, bits per sample, ranges) and, per mode, the packets per
+    /// frame (the bandwidth, one of TrignoHwManager.TypeToBW) and the payload bytes per packet,
+    /// which hold the bits LoadConfiguration lays out. Mode numbers follow RfSampleConfigurations
+    /// where it names the layout; the others follow its last member.
     /// </summary>
     public class TrignoRfCompConfig : ComponentConfig
     {

@@ -45,13 +45,12 @@ namespace Aero.PipeLine {
             PipelineController.Instance.SetFrameThroughput(1);
             try
             {
-                // Any error from applying the input configuration is swallowed, and setup goes on
-                // to the transforms.
+                // Any error from applying the input configuration ends setup, and false is returned.
                 PipelineController.Instance.PipelineIds[PipelineIdx].ApplyInputConfigurations(inputConfiguration);
             }
             catch
             {
-
+                return false;
             }
             
             var ct2 = new Stopwatch();

@@ -16,7 +16,9 @@ namespace SolmeLix.Channels.Trigno
         public override double GetScaledSample(double sample)
         {
             // The short cast reads the low 16 bits as signed, then scales counts by 9800 / 65535.
-            return SelfTest ? (short)(sample) : (short)(sample) * 9800 / 65535;
+            if (Unsigned)
+                sample -= 0x8000;
+            return SelfTest ? (short)(sample) : (short)(sample) * 9800.0 / 65535;
         }
     }
 }

@@ -315,21 +315,25 @@ namespace SolmeLix.Components.TrignoLink
                     }
                     else
                     {
+                        int revDelta = revCount - (int)InternalFields["revCount"];
                         //check for rollover events
                         if (revCount < (int)InternalFields["revCount"])
                         {
                             //revolution count has rolled over
                             InternalFields["revolutionRolloverCount"] = (int)InternalFields["revolutionRolloverCount"] + 1;
+                            revDelta += 65536;
                         }
 
                         // Rollovers add 65536 each; for example 1 rollover with the count at 10
                         // from an initial 65530 gives 65536 + 10 - 65530 = 16 revolutions.
                         int revs = (int)InternalFields["revolutionRolloverCount"] * 65536 + (revCount - (int)InternalFields["initialRevolutions"]);
 
+                        double timeDelta = measTime - (double)InternalFields["measTime"];
                         if (measTime < (double)InternalFields["measTime"])
                         {
                             //time has rolled over
-                            measTime = measTime + ((int)InternalFields["timeRolloverCount"] * 1024 * 64); //(timeRolloverCount*1024s per rollover) * (64 ticks of 16th seconds per second)
+                            InternalFields["timeRolloverCount"] = (int)InternalFields["timeRolloverCount"] + 1;
+                            timeDelta += 65536;
                         }
 
                         if (UserDefinedFields.ContainsKey("Circumference"))
@@ -337,8 +341,11 @@ namespace SolmeLix.Components.TrignoLink
                             // Circumference times revolutions per elapsed second, using the 1024
                             // ticks-per-second factor; for a 2.1 m wheel and 2 revolutions in 1024
                             // ticks this gives 4.2 m/s.
-                            speed = ((double)UserDefinedFields["Circumference"] * 1024.0 * ((revCount - (int)InternalFields["revCount"] + (int)InternalFields["revolutionRolloverCount"] * 65536)) / (measTime - (double)InternalFields["measTime"] + (int)InternalFields["timeRolloverCount"]));
-                            Chans[0].AddSample(speed);
+                            if (timeDelta > 0)
+                            {
+                                speed = ((double)UserDefinedFields["Circumference"] * 1024.0 * revDelta) / timeDelta;
+                                Chans[0].AddSample(speed);
+                            }
 
                             // Distance is cumulative from the first frame, because revs is
                             // measured from initialRevolutions.

@@ -63,9 +63,10 @@ namespace SolmeLix.Components.TrignoLink
         internal SensorTrignoLinkAvanti(Guid id, byte type, ulong MAC_Address, int deviceIndex, byte rssi): base(id, type, MAC_Address, deviceIndex, rssi) 
         {                        
             // The base constructor has already run LoadConfiguration, when Mode and the connection
-            // interval were not set yet, so the channel is sized from those earlier values.
+            // interval were not set yet, so it runs again here once they are set.
             Mode = AvantiMode.SR_40;
             (InternalConfiguration as TrignoLinkCompConfig).BT_ConnectionInterval = 24;
+            LoadConfiguration();
         }
 
         internal override void LoadConfiguration()

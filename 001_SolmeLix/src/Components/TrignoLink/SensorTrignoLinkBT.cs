@@ -148,11 +148,11 @@ namespace SolmeLix.Components.TrignoLink
                         // The "val 0" reading is multiplied by 0.45359237 (pounds to kilograms);
                         // for example 100 gives 45.36. Only digits and '.' are kept before
                         // parsing, so signs and exponents are stripped.
-                        fdata = (float)Math.Round(double.Parse(new String(splitStr[1].Where(x => Char.IsDigit(x) || x == '.').ToArray())) * 0.45359237, 2);
+                        fdata = (float)Math.Round(double.Parse(new String(splitStr[1].Where(x => Char.IsDigit(x) || x == '.').ToArray()), System.Globalization.CultureInfo.InvariantCulture) * 0.45359237, 2);
                         Chans[0].AddSample(fdata);
                     } else if (splitStr[0].ToLowerInvariant().Contains("val 1")) {
                         // The "val 1" reading is used as is, rounded to two decimals.
-                        float mflt = float.Parse(new String(splitStr[1].Where(x => Char.IsDigit(x) || x == '.').ToArray()));
+                        float mflt = float.Parse(new String(splitStr[1].Where(x => Char.IsDigit(x) || x == '.').ToArray()), System.Globalization.CultureInfo.InvariantCulture);
                         Chans[0].AddSample((float)Math.Round(mflt, 2));
                     }                    
                     break;
@@ -208,24 +208,24 @@ namespace SolmeLix.Components.TrignoLink
                 case BT_DEVICE_TYPE.CORE_BODY_TEMPERATURE:
                     idata += data[2] << 8;//MSB
                     idata += data[1];//LSB
-                    // Integer division drops the fraction; for example 3712 becomes 37, not 37.12.
-                    Chans[0].AddSample(idata / 100); //temperature data in Celsius
+                    // The raw value is in hundredths; for example 3712 becomes 37.12.
+                    Chans[0].AddSample(idata / 100.0); //temperature data in Celsius
 
                     // cadenceData is reused here to hold the second 16-bit value, which is skin
                     // temperature.
                     cadenceData += data[4] << 8;//MSB
                     cadenceData += data[3];//LSB
-                    Chans[1].AddSample(cadenceData / 100); //temperature data in Celsius
+                    Chans[1].AddSample(cadenceData / 100.0); //temperature data in Celsius
                     break;
                 case BT_DEVICE_TYPE.NIX_HYDRATION:
                     idata += data[2] << 8;//MSB
                     idata += data[1];//LSB
-                    // Integer division here drops hundredths as well.
-                    Chans[0].AddSample(idata / 100); //fluid loss
+                    // Raw values here are in hundredths as well.
+                    Chans[0].AddSample(idata / 100.0); //fluid loss
 
                     cadenceData += data[4] << 8;//MSB
                     cadenceData += data[3];//LSB
-                    Chans[1].AddSample(cadenceData / 100); //electrolyte loss
+                    Chans[1].AddSample(cadenceData / 100.0); //electrolyte loss
 
                     break;
             }

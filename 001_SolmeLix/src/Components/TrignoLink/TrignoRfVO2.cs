@@ -151,7 +151,7 @@ namespace SolmeLix.Components.TrignoLink
 			Chans.Add(new ChannelLink(ChannelTypes.FeO2, Units.Percentage, "FeO2", true, -1, 1, ChannelTiming.Variable));
 
 			//6
-			Chans.Add(new ChannelLink(ChannelTypes.VO2, Units.mL_min, "VO2 Absolute", true, -1, 1, ChannelTiming.Variable));
+			Chans.Add(new ChannelLink(ChannelTypes.VO2, Units.mL_kg_min, "VO2 Absolute", true, -1, 1, ChannelTiming.Variable));
             
 			//7
             Chans.Add(new ChannelLink(ChannelTypes.Pressure, Units.UNKNOWN, "Ambient Pressure", true, -1, 1, ChannelTiming.Variable));

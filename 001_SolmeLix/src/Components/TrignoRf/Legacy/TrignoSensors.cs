@@ -236,6 +236,7 @@ namespace SolmeLix.Components.TrignoRf.Legacy
                     break;
                 case 12:
                     ChannelCount = 4;
+                    HasAccelerometer = true;
                     break;
                 case 6:
                 case 13:

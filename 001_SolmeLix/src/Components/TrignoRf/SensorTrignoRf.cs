@@ -773,7 +773,7 @@ namespace SolmeLix.Components.TrignoRf
                             startSample = (int)(1.0E-6 * frame.StartTime * ((double)numSamples / ts));
                             sendToEvent = TrignoChannels[idx.ChannelIndex].Samples.Count >= startSample;
                         }
-                        else
+                        else if (frame.FrameNumber > frame.StartFrame)
                         {
                             // After the start frame this sensor marks itself triggered. When every
                             // sensor has done so, start-awaiting ends and, if stop triggering is

@@ -55,6 +55,10 @@ namespace SolmeLix.DataConverters.Models
 
             var (cycleLength, sampleCount) = cycleLengthSampleCountPair;
 
+            if (cycleLength == 0)
+                throw new ArgumentOutOfRangeException(nameof(samplingPeriod),
+                    "No cycle of 1 to 250 frames holds a whole number of samples for this sampling period.");
+
             // The count is within the tolerance of an integer, so rounding removes floating-point
             // noise.
             _samplesPerCycle = (int)System.Math.Round(sampleCount);

@@ -138,7 +138,7 @@ namespace SolmeLix.DataSources
 
         /// <summary>
         /// A new dictionary is built on each read. A config whose Id is not in ComponentRegistry
-        /// gets a null key from GetComponent, and Add then throws.
+        /// is skipped.
         /// </summary>
         public Dictionary<Component, ComponentConfig> ComponentConfigurations
         {
@@ -148,7 +148,11 @@ namespace SolmeLix.DataSources
 
                 foreach(var config in ConfigurationRegistry)
                 {
-                    componentConfigs.Add(GetComponent(config.Key), config.Value);
+                    var component = GetComponent(config.Key);
+                    if (component != null)
+                    {
+                        componentConfigs.Add(component, config.Value);
+                    }
                 }
                 return componentConfigs;
             }
@@ -303,9 +307,11 @@ namespace SolmeLix.DataSources
                     }
                     else
                     {
-                        // A frame whose ComponentId is not registered throws KeyNotFoundException
-                        // here.
-                        ComponentRegistry[FrameQ.Q[frameIdx][frame].ComponentId].ParseFrames(FrameQ.Q[frameIdx][frame]);
+                        // A frame whose ComponentId is not registered is skipped here.
+                        if (ComponentRegistry.TryGetValue(FrameQ.Q[frameIdx][frame].ComponentId, out var frameComponent))
+                        {
+                            frameComponent.ParseFrames(FrameQ.Q[frameIdx][frame]);
+                        }
                     }
                 }
             }

@@ -91,7 +91,7 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
       // give 32 + 16 = 48.
       mNumSensors = MAX_NUM_SENSORS * (BaseCount + TorrentCount) + 8 * LiteCount;
 
-      m_NaturalFlatArray = new int[MAX_NUM_SENSORS];
+      m_NaturalFlatArray = new int[bs.Length * MAX_NUM_SENSORS];
 
       mTrignoComms = bs;
       ApiTrace.Message("Bases detected: " + BaseCount);
@@ -396,7 +396,7 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
             AdaptiveScanTime = mInformationScanTime;
           // Monitoring rebuilds the natural slot map from scratch, using the SENSOR_INFORMATION
           // packets received during this scan.
-          m_NaturalFlatArray = new int[MAX_NUM_SENSORS];
+          m_NaturalFlatArray = new int[mTrignoComms.Length * MAX_NUM_SENSORS];
           timer = Stopwatch.StartNew();
           started = comm.StartWithNoTriggers();
           mRun = true;
@@ -575,13 +575,14 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
           var extraStuff = new byte[16];
           do
           {
+            first[0] = 0;
             while (first[0] != 0x18)
               comm.Read(1, first);
             comm.Read(5, expectedhex1);
-          } while (expectedhex1[0] != 0x17 &&
-                   expectedhex1[1] != 0xde &&
-                   expectedhex1[2] != 0x15 &&
-                   expectedhex1[3] != 0x00 &&
+          } while (expectedhex1[0] != 0x17 ||
+                   expectedhex1[1] != 0xde ||
+                   expectedhex1[2] != 0x15 ||
+                   expectedhex1[3] != 0x00 ||
                    expectedhex1[4] != 0x45);
 
           var extraBytesToClear = comm.IsType(TRIGNO_TYPE.LITE) ? 4 : 16;
@@ -635,6 +636,8 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
               var sid = BitConverter.ToInt32(new[] { buf[6], buf[5], buf[4], (byte)0 }, 0);
               var fwVersion = Convert.ToInt32(buf[7]) + "-" + Convert.ToInt32(buf[8]);
 
+              // The devices of a scan share outOfDateSensors, so their readers add to it in turn.
+              lock (outOfDateSensors)
               if (!IgnoreFirmwareRequirements)
               {
                 // Type codes 30 and 33 skip the firmware check. Every other type is checked
@@ -686,10 +689,13 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
               {
                 // During assignment, only the slot each SID reports is recorded.
                 // validateSensorReassignment later compares that slot with the requested array.
-                if (!m_internalSensorNumberVerification.ContainsKey(sid))
-                  m_internalSensorNumberVerification.Add(sid, slotNumber);
-                else
-                  m_internalSensorNumberVerification[sid] = slotNumber;
+                lock (m_internalSensorNumberVerification)
+                {
+                  if (!m_internalSensorNumberVerification.ContainsKey(sid))
+                    m_internalSensorNumberVerification.Add(sid, slotNumber);
+                  else
+                    m_internalSensorNumberVerification[sid] = slotNumber;
+                }
               }
               else
               {
@@ -1368,9 +1374,10 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
         ApiTrace.Message("invalid config: assignment packet != flat sensor array (try #{0})", 11 - outerRetry);
         outerRetry--;
         Task.Delay(50).Wait();
+        AssignmentPacket = GetAssignmentPacket();
       }
 
-      if (outerRetry == 0)
+      if (!(new HashSet<int>(AssignmentPacket).SetEquals(m_NaturalFlatArray)))
         throw new InvalidConfigurationException("GetAssignmentPacket failed.");
 
       outerRetry = 5;
@@ -1384,7 +1391,7 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
         outerRetry--;
       }
 
-      if (outerRetry == 0)
+      if (!val)
         throw new InvalidConfigurationException("Set Sensor Assignments failed.");
       sw.Stop();
       ApiTrace.Message($"Sensor unshuffle took: {sw.ElapsedMilliseconds}ms");
@@ -1773,9 +1780,10 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
         ApiTrace.Message("invalid config: assignment packet != flat sensor array (try #{0})", 11 - retry);
         retry--;
         Task.Delay(50).Wait();
+        AssignmentPacket = GetAssignmentPacket();
       }
 
-      if (retry == 0)
+      if (!(new HashSet<int>(AssignmentPacket).SetEquals(assignmentArray)))
         throw new InvalidConfigurationException("GetAssignmentPacket failed.");
 
       retry = 5;
@@ -1790,7 +1798,7 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
         retry--;
       }
 
-      if (retry == 0)
+      if (!val)
         throw new InvalidConfigurationException("Set Sensor Assignments failed.");
       sw.Stop();
       ApiTrace.Message($"Sensor Allocation took: {sw.ElapsedMilliseconds}ms");
@@ -2281,7 +2289,7 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
                 {
                   TrignoUtils.SetDataGatheringConfiguration(m_rfBitrateControl, true, mTrignoComms[baseNum].ForceSimulatedData, true, m_baseLowPowerTransmissions, m_sensorLowPowerTransmissions, flipBit, flipBit, flipBit, flipBit, samplingMode, ref mTrignoComms[baseNum]);
                   PostPairMonitor = true;
-                  ReadTrignoFrames(null, null, RunMode.MonitorSingle, baseNum).Wait();
+                  ReadTrignoFrames(null, new Dictionary<string, (string deviceType, string firmwareVersion)>(), RunMode.MonitorSingle, baseNum).Wait();
                   TrignoUtils.SetDataGatheringConfiguration(m_rfBitrateControl, true, mTrignoComms[baseNum].ForceSimulatedData, false, m_baseLowPowerTransmissions, m_sensorLowPowerTransmissions, flipBit, flipBit, flipBit, flipBit, samplingMode, ref mTrignoComms[baseNum]);
                   if (mDeviceMemoryManager.MarkedForUpdate)
                     mDeviceMemoryManager.UpdateDeviceMemory(mTrignoComms[baseNum], null);
@@ -2989,6 +2997,7 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
             if (!mTrignoComms[index].Open())
             {
               ApiTrace.Message("Could not open a connection to base unit " + index);
+              IsIdentificationStreaming[index] = false;
               return;
             }
 
@@ -2997,6 +3006,7 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
               ApiTrace.Message("Could not start base " + index);
               mTrignoComms[index].Flush();
               mTrignoComms[index].Close();
+              IsIdentificationStreaming[index] = false;
               return;
             }
 

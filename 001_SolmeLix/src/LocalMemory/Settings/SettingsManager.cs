@@ -32,9 +32,10 @@ namespace SolmeLix.LocalMemory.Settings
                 // Closing braces are doubled because the trace text may be treated as a format
                 // string; a single brace there would break it.
                 ApiTrace.Message(ex.ToString().Replace("}", "}}")+"\r\nCould not read settings");
-                // On failure the defaults apply (enabled, not read-only), and the
-                // baseMemoryReadOnly argument is not applied.
+                // On failure the defaults apply (enabled, not read-only), with the
+                // baseMemoryReadOnly argument still applied.
                 this.Settings = new BaseMemorySettingsModel();
+                this.Settings.IsBaseMemoryReadOnly |= baseMemoryReadOnly;
             }
 
         }

@@ -551,6 +551,7 @@ namespace SolmeLix
                                 {
                                     //end consumer and anounce it
                                     Utils.ApiTrace.Message("All Sensor Disconnect. Stop Task Now.Collection time is :{0}", mCollectionTime);
+                                    CleanUp(FrameQ, transformModule);
                                     return mCollectionTime;
                                 }
 

@@ -168,8 +168,9 @@ namespace SolmeLix.Transforms
 
         internal void Reset()
         {
-            // ChannelParentMap is left as it is, so configuring again with the same output Ids
-            // fails on the duplicate map key.
+            // ChannelParentMap is cleared too, so configuring again with the same output Ids
+            // works.
+            ChannelParentMap.Clear();
             InputChans.Clear();
             OutputChans.Clear();
             Initialized = false;

@@ -93,13 +93,13 @@ namespace SolmeLix.Transforms
         public override bool VerifyChanConfiguration()
         {
             bool valid = base.VerifyChanConfiguration();
-            // Rejects Both only after the base check passes; a base failure does not stop true
-            // being returned.
+            // Rejects Both only after the base check passes; a base failure makes it return
+            // false.
             if (valid && _multidirections.ContainsValue(ThresholdDirection.Both))
             {
                 throw new TransformChainException("Threshold direction for multi channel threshold cannot be Both.");
             }
-            return true;
+            return valid;
         }
 
         public override void ProcessData()

@@ -96,7 +96,8 @@ namespace SolmeLix.Transforms
                     ChannelParentMap.Add(pairB.Id, new Guid[] { transformInputChans[i].Id });
                 }
 
-                // Initialized is never set here, so a second call would add the channels again.
+                // Initialized is set here, so a second call does not add the channels again.
+                Initialized = true;
                 SetInputChannelCounts(transformInputChans.Count);
                 SetOutputChannelCounts(transformInputChans.Count * 2);
             }

@@ -16,8 +16,8 @@ namespace SolmeLix.Transforms
         private float mFrequency;
         private float mAmplitude;
         /// <summary>
-        /// Sample counter kept across calls so the phase carries on between blocks; as a float it
-        /// stops counting past 2^24 and the wave then freezes.
+        /// Sample counter kept across calls so the phase carries on between blocks; it is wrapped
+        /// back by one period so it stays small.
         /// </summary>
         private float mIndex;
 
@@ -85,6 +85,11 @@ namespace SolmeLix.Transforms
                 // and gives the full amplitude.
                 double value = mAmplitude * Math.Sin(2 * Math.PI * mIndex * mFrequency / InputChannels[0].SampleRate);
                 mIndex++;
+                double period = InputChannels[0].SampleRate / Math.Abs((double)mFrequency);
+                if (mIndex >= period)
+                {
+                    mIndex = (float)(mIndex - period);
+                }
 
                 // Input values are ignored; only how many samples arrived decides how many are
                 // generated.

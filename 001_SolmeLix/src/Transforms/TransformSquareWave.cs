@@ -16,8 +16,7 @@ namespace SolmeLix.Transforms
     {
         private float mFrequency;
         /// <summary>
-        /// Float counter shared across calls to keep phase between blocks; it loses whole-number
-        /// precision past 2^24.
+        /// Phase in cycles, kept in [0, 1) and shared across calls to keep phase between blocks.
         /// </summary>
         private float mIndex;
 
@@ -78,8 +77,9 @@ namespace SolmeLix.Transforms
             {
                 // The sign of the sine gives ±1; zero crossings count as +1, so sample 0 outputs
                 // 1.
-                double value = Math.Sin(2 * Math.PI * mIndex * mFrequency / InputChannels[0].SampleRate) >= 0 ? 1 : -1;
-                mIndex++;
+                double value = Math.Sin(2 * Math.PI * mIndex) >= 0 ? 1 : -1;
+                mIndex += (float)(mFrequency / InputChannels[0].SampleRate);
+                mIndex -= (float)Math.Floor(mIndex);
 
                 // Output level is fixed at ±1 with no amplitude setting.
                 OutputChannels[0].AddSample(value, false, true);

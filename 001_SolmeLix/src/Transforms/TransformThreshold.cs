@@ -491,8 +491,8 @@ namespace SolmeLix.Transforms
                 // Divides by the sample count, so an empty block gives NaN; the caller only gets
                 // here with at least one sample.
                 double internalSampleOffsetTiming = (InputChannels[channelId].FrameInterval - InputChannels[channelId].InternalSamplesOffset) / (double)InputChannels[channelId].Samples.Count;
-                upperBound = InputChannels[channelId].FrameInterval + (internalSampleOffsetTiming * InputChannels[channelId].Samples.Count);
-                sampleTime = InputChannels[channelId].FrameInterval + (internalSampleOffsetTiming * index) + (reverseOffset ? -Offset : Offset);
+                upperBound = InputChannels[channelId].InternalSamplesOffset + (internalSampleOffsetTiming * InputChannels[channelId].Samples.Count);
+                sampleTime = InputChannels[channelId].InternalSamplesOffset + (internalSampleOffsetTiming * index) + (reverseOffset ? -Offset : Offset);
             }
 
 

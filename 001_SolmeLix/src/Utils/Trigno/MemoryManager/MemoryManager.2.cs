@@ -425,7 +425,7 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
 
             CheckQuarantineFlags(device, quarantineList);
 
-            if (mMemoryOp != MEMORY_OPERATIONS.MemoryRemovedMode)
+            if (mMemoryOp != MEMORY_OPERATIONS.MemoryRemovedMode || device.IsType(TRIGNO_TYPE.CENTRO))
                 return returnSuccess;
 
             // The snapshot is taken before the write, so a failed write is not retried on the next

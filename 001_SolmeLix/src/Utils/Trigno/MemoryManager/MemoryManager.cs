@@ -113,6 +113,7 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
             // on every rewrite.
             var data = _memorySerializer.ReadMemory(device, 0);
             DeviceInfoSegmentData.Add(device.GetHashCode(), data);
+            DeviceInfoSegmentData_forComparisonOnly[device.GetHashCode()] = (byte[])data.Clone();
         }
 
         // Checks to see if the latest version of memory is being used

@@ -169,7 +169,7 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
             }
 
             var memEntry = new TrignoSensorMemoryEntry(sid, sensor.FriendlyName, sensor.Chans.Select(channel => channel.Name).ToList(), sensor.IsSelected,
-                    seg, ind, sensor.PairNumber, sensor.PairNumber, sensor.Slots[0], sensor.Configuration.AvailableSampleModes[sensor.DefaultMode],
+                    seg, ind, sensor.PairNumber, sensor.Slots[0], sensor.PairNumber, sensor.Configuration.AvailableSampleModes[sensor.DefaultMode],
                     sensor.Configuration.DigitalOutput0, sensor.Configuration.DigitalOutput1, sensor.Configuration.DigitalOutput2);
             // MarkedForUpdate is only set here, never cleared, so an earlier request stays
             // pending.

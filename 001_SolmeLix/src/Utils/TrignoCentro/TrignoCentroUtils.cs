@@ -181,6 +181,11 @@ namespace SolmeLix.Utils.TrignoCentro
         {
             byte[] response = new byte[145];
             PACKET_TYPE currentResponseType = PACKET_TYPE.ASYNC_FW_UPDATE_STATUS;
+            const int MAX_UPDATE_RETRIES = 50;
+            // These counters persist across outer passes, so repeated progress echoes and passes
+            // without a frame accumulate toward the retry limit.
+            int filecompleteEchoes = 0;
+            int lastfile_complete = 0;
             // This loop has no exit other than a status of done or failed, or the thrown
             // exception.
             while (true)
@@ -190,11 +195,6 @@ namespace SolmeLix.Utils.TrignoCentro
                 int responseLength = 0;
                 const int MAX_READ_TIMEOUT_COUNT = 10;
                 int readTimeoutCount = 0;
-                // These counters are recreated on every outer pass, so repeated progress echoes
-                // never accumulate past one frame. The retry limit below is therefore only reached
-                // if that changes.
-                int filecompleteEchoes = 0;
-                int lastfile_complete = 0;
                 bool frameRead = false;
                 // loop until a frame with data is read or the timeout count is reached
                 while (!frameRead && readTimeoutCount < MAX_READ_TIMEOUT_COUNT)
@@ -213,7 +213,6 @@ namespace SolmeLix.Utils.TrignoCentro
                                 Buffer.BlockCopy(response, 0, currentCentroStatus, 0, responseLength);
                                 if (currentResponseType == PACKET_TYPE.ASYNC_FW_UPDATE_STATUS) //handle the type
                                 {
-                                    const int MAX_UPDATE_RETRIES = 50;
                                     if (filecompleteEchoes < MAX_UPDATE_RETRIES)
                                     {
                                         if (currentCentroStatus[17] == 0)
@@ -261,6 +260,10 @@ namespace SolmeLix.Utils.TrignoCentro
                             readTimeoutCount++; //just another timeout count, continue on to run again up to max timeout count
                             break;
                     }
+                }
+                if (!frameRead && ++filecompleteEchoes >= MAX_UPDATE_RETRIES)
+                {
+                    throw new Exception("Stuck in firmware update recovery mode. Quick reset required.");
                 }
             }
         }

@@ -128,7 +128,7 @@ namespace Aero.TrignoComms
             bool isModeParsed = cal_volume_parsing.TryGetValue(matches.Groups["calibration_volume"].Value, out var cal_volume) &
                                 mask_size_parsing.TryGetValue(matches.Groups["mask_size"].Value, out var mask_size) &
                                 vent_size_parsing.TryGetValue(matches.Groups["vent_size"].Value, out var vent_size) &
-                                float.TryParse(matches.Groups["weight"].Value, out float weight);
+                                float.TryParse(matches.Groups["weight"].Value, System.Globalization.CultureInfo.InvariantCulture, out float weight);
 
             if (!isModeParsed)
             {

@@ -113,10 +113,9 @@ namespace SolmeLix.Transforms
                     (iirCoefsA, iirCoefsB) = FindCoefficients(inputs[i].SampleRate);
                     // Window size is the coefficient count, so the filter sees that many samples
                     // at a time.
-                    WindowSettings.Add(i, new WindowSettings(sampleSize: iirCoefsA.Length));
-                    // WindowSettings.Last() is taken to be the entry just added under key i, so
-                    // keys must only ever be added in rising order.
-                    MovingWindows.Add(i, new MovingButterworth(WindowSettings.Last().Value, (iirCoefsA, iirCoefsB), name: "Butterworth"));
+                    // Set by key, so configuring again after a reset replaces the windows.
+                    WindowSettings[i] = new WindowSettings(sampleSize: iirCoefsA.Length);
+                    MovingWindows[i] = new MovingButterworth(WindowSettings[i], (iirCoefsA, iirCoefsB), name: "Butterworth");
 
                     AddIChan(inputs[i]);
                     // The output is marked variable-timing at the input's rate and starts at the
@@ -136,8 +135,8 @@ namespace SolmeLix.Transforms
                     ChannelParentMap.Add(oChan.Id, new Guid[] { inputs[i].Id });
                 }
 
-                // Initialized is not set here, so a repeated call would add duplicate windows and
-                // throw on the existing dictionary keys.
+                // Initialized is set here, so a repeated call does not add the windows again.
+                Initialized = true;
                 SetInputChannelCounts(numinputs);
                 SetOutputChannelCounts(numinputs);
             }

@@ -25,8 +25,8 @@ namespace SolmeLix.Transforms
                 for (int i = 0; i < inputs.Count; i++)
                 {
                     // At least one sample, e.g. 2000 Hz gives a window of 200 samples.
-                    WindowSettings.Add(i, new WindowSettings(Math.Max(1, (int)(inputs[i].SampleRate * WindowSeconds))));
-                    MovingWindows.Add(i, new MovingRMS(WindowSettings[i]));
+                    WindowSettings[i] = new WindowSettings(Math.Max(1, (int)(inputs[i].SampleRate * WindowSeconds)));
+                    MovingWindows[i] = new MovingRMS(WindowSettings[i]);
                 }
             }
             base.ConfigureTransform(inputs, outputIds);

@@ -1,5 +1,7 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Runtime.CompilerServices;
+using System.Text;
 using Aero;
 using Aero.TrignoComms;
 using SolmeLix.Components;
@@ -19,6 +21,16 @@ public class LinkTests
     private static TrignoFrame Frame(Guid id, params byte[] data)
     {
         return new TrignoFrame(id, 1, 0, 1, 0, 1, false, SourceType.TRIGNO_LINK, data);
+    }
+
+    /// <summary>
+    /// A culture that writes 1.000,5 for one thousand and a half.
+    /// </summary>
+    private static CultureInfo CommaDecimals()
+    {
+        var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        (culture.NumberFormat.NumberDecimalSeparator, culture.NumberFormat.NumberGroupSeparator) = (",", ".");
+        return culture;
     }
 
     /// <summary>
@@ -82,6 +94,59 @@ public class LinkTests
         Assert.Equal(4 * Math.PI, Assert.Single(bike.Chans[1].Samples), 9);
         Assert.Equal(new double[] { 10 }, bike.Chans[2].Samples);
         Assert.Equal(40 * Math.PI, Assert.Single(bike.Chans[3].Samples), 9);
+    }
+
+    /// <summary>
+    /// Event time (1/1024 s) and revolutions, both 16 bits, wrap together: 65000 -> 488 is 1024
+    /// ticks and 65535 -> 1 is 2 revolutions, so a 2.1 m wheel goes 4.2 m/s. A repeated event
+    /// time gives no speed; the next second, 2 more revolutions, gives 4.2 m/s again.
+    /// </summary>
+    [Fact]
+    public void AntSpeedSensorWorksAcrossTheCounterWraps()
+    {
+        var id = Guid.NewGuid();
+        var wheel = new SensorTrignoLinkANT(id, 0x7B, 1234, 0, 60);
+        wheel.UserDefinedFields["Circumference"] = 2.1;
+        wheel.LoadConfiguration();
+
+        wheel.ParseFrames(Frame(id, 0, 0, 0, 0, 0xE8, 0xFD, 0xFF, 0xFF));
+        wheel.ParseFrames(Frame(id, 0, 0, 0, 0, 0xE8, 0x01, 0x01, 0x00));
+        wheel.ParseFrames(Frame(id, 0, 0, 0, 0, 0xE8, 0x01, 0x01, 0x00));
+        wheel.ParseFrames(Frame(id, 0, 0, 0, 0, 0xE8, 0x05, 0x03, 0x00));
+
+        Assert.Equal(new[] { 4.2, 4.2 }, wheel.Chans[0].Samples.Select(v => Math.Round(v, 9)));
+        Assert.Equal(new[] { 4.2, 4.2, 8.4 }, wheel.Chans[1].Samples.Select(v => Math.Round(v, 9)));
+    }
+
+    /// <summary>
+    /// Temperatures come in hundredths, little-endian: 0x0E80 = 3712 is 37.12 C, 0x0D80 = 3456
+    /// is 34.56 C. The dynamometer's text reading has a decimal point whatever the culture:
+    /// 100.5 lb x 0.45359237 = 45.59 kg. The Avanti's EMG channel follows its default mode, 40
+    /// samples each 1.25 x 24 ms: 1333.3 Hz, or 18 whole samples in a 13.5 ms frame, 1333.33 Hz.
+    /// </summary>
+    [Fact]
+    public void BleSensorsKeepTheDecimalsOfTheirReadings()
+    {
+        var id = Guid.NewGuid();
+        var core = new SensorTrignoLinkBT(id, 13, 0xA1B2C3D4E5F6, 0, 60);
+        core.ParseFrames(Frame(id, 0, 0x80, 0x0E, 0x80, 0x0D));
+        Assert.Equal((37.12, 34.56), (Assert.Single(core.Chans[0].Samples), Assert.Single(core.Chans[1].Samples)));
+
+        var dynamometer = new SensorTrignoLinkBT(id, 2, 0xA1B2C3D4E5F6, 0, 60);
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CommaDecimals();
+        try
+        {
+            dynamometer.ParseFrames(Frame(id, Encoding.ASCII.GetBytes("Val 0,100.5")));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+        Assert.Equal(45.59, Assert.Single(dynamometer.Chans[0].Samples), 5);
+
+        var emg = Assert.Single(new SensorTrignoLinkAvanti(id, 12, 0xA1B2C3D4E5F6, 0, 60).Chans);
+        Assert.Equal(1333.33, Math.Round(emg.SampleRate, 2));
     }
 
     /// <summary>
@@ -155,7 +220,8 @@ public class LinkTests
 
     /// <summary>
     /// All four VO2 parts are set together; link mode packs mask EXTRA_SMALL (1) in bits 4-6 and
-    /// vent LARGE (2) in bits 0-2: 0x12. One unknown part ("Huge") changes nothing.
+    /// vent LARGE (2) in bits 0-2: 0x12. The weight has a decimal point in any culture. One unknown
+    /// part ("Huge") changes nothing.
     /// </summary>
     [Fact]
     public void SetSampleModeParsesVo2Settings()
@@ -164,7 +230,16 @@ public class LinkTests
         var vo2 = new SensorTrignoLinkVO2(Guid.NewGuid(), 4, 0xA1B2C3D4E5F6, 0, 60);
         var list = ListWith(test, vo2);
 
-        list.setSampleMode(0, "calibration = 2 L; mask = Extra Small; vent = Large; weight = 70.5");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CommaDecimals();
+        try
+        {
+            list.setSampleMode(0, "calibration = 2 L; mask = Extra Small; vent = Large; weight = 70.5");
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
         list.setSampleMode(0, "calibration = 5 L; mask = Huge; vent = Medium; weight = 80");
 
         Assert.Equal(SensorTrignoLinkVO2.CALIBRATION_VOLUME._2_LITER, vo2.CalibrationVolume);

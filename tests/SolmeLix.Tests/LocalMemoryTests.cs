@@ -42,11 +42,13 @@ public class LocalMemoryTests : IDisposable
     }
 
     /// <summary>
-    /// A file of an unknown version or broken JSON gives the defaults and is kept, not replaced.
+    /// A file of an unknown version, broken JSON or a bare null gives the defaults and is kept,
+    /// not replaced.
     /// </summary>
     [Theory]
     [InlineData("{\"Version\":3,\"IsBaseMemoryEnabled\":false,\"IsBaseMemoryReadOnly\":true}")]
     [InlineData("{\"Version\":2,\"IsBaseMemoryEnabled\":fal")]
+    [InlineData("null")]
     public void UnreadableSettingsFileGivesDefaultsAndIsKept(string text)
     {
         File.WriteAllText(SettingsPath, text);
@@ -55,6 +57,8 @@ public class LocalMemoryTests : IDisposable
 
         Assert.Equal((true, false), (settings.IsBaseMemoryEnabled, settings.IsBaseMemoryReadOnly));
         Assert.Equal(text, File.ReadAllText(SettingsPath));
+        // A caller's read-only still holds over the defaults.
+        Assert.True(new LocalMemory.LocalMemory(mDir, true).Settings.Settings.IsBaseMemoryReadOnly);
     }
 
     /// <summary>

@@ -221,6 +221,32 @@ public class TransformTests
         Assert.Equal(new[] { 1.0, 1, 1, -1, -1 }, square.SelectMany(f => f));
     }
 
+    /// <summary>
+    /// A second configure adds nothing; after a reset, as a disarm does, the same transforms
+    /// configure again, with the same output ids.
+    /// </summary>
+    [Fact]
+    public void TransformsConfigureAgainAfterAReset()
+    {
+        var inputs = Inputs(1, 1000);
+        var ids = new List<Guid> { Guid.NewGuid(), Guid.NewGuid() };
+        var peak = new TransformPeakValue();
+        var filter = new ButterworthFilter(2, 10, PassType.LowPass);
+        foreach (var reset in new[] { false, false, true })
+        {
+            if (reset)
+            {
+                peak.Reset();
+                filter.Reset();
+            }
+            peak.ConfigureTransform(inputs, ids);
+            filter.ConfigureTransform(inputs, new List<Guid>());
+        }
+
+        Assert.Equal(ids, peak.OutputChannels.Select(c => c.Id));
+        Assert.Single(filter.OutputChannels);
+    }
+
     [Fact]
     public void TheManagerRunsOnlyAVerifiedTopology()
     {

@@ -1072,9 +1072,9 @@ public sealed class Pipeline
     {
         DataSource ds;
         if (mDataSources.TryGetValue(SourceType.TRIGNO_RF, out ds)) {
-            var dsslKey = ds.DsConfig;
-            if (dsslKey is TrignoDsConfig) {
-                return dsslKey as TrignoDsConfig;
+            var dsConfig = ds.DsConfig;
+            if (dsConfig is TrignoDsConfig) {
+                return dsConfig as TrignoDsConfig;
             }
         }
         return null;

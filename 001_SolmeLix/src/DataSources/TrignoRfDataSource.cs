@@ -2201,7 +2201,7 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
         
       // Converts a global slot to device index and local slot: slot 40 gives device 1 and local
       // slot 8. A local result of 0 is replaced by 32 * device index (slot 32 sends 32).
-      var baseNum = (int)Math.Floor(slotNumber / 32f);
+      var baseNum = (int)Math.Floor(slotNumber / (float)MAX_NUM_SENSORS);
       if (baseNum > 0)
       {
         slotNumber %= MAX_NUM_SENSORS;

@@ -413,7 +413,7 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
         // This method looks at the device info memory segment and memory component segment and determines if there is a difference from what is written to the computer and what it should be
         internal bool MemoryHasChanged()
         {
-            var changed = true;
+            var unchanged = true;
 
             // Check device info
             foreach (var hashcode in DeviceInfoSegmentData.Keys)
@@ -425,7 +425,7 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
                 for (var i = 0; i < 32; i++)
                 {
                     // Assumes both device info blocks are at least 32 bytes long.
-                    changed = changed && DeviceInfoSegmentData[hashcode][i] == DeviceInfoSegmentData_forComparisonOnly[hashcode][i];
+                    unchanged = unchanged && DeviceInfoSegmentData[hashcode][i] == DeviceInfoSegmentData_forComparisonOnly[hashcode][i];
                 }
             }
 
@@ -450,15 +450,15 @@ namespace SolmeLix.Utils.Trigno.MemoryManager
                     }
 
                     // check segment number
-                    changed = changed && MemoryComponentInformation[hashcode][key].SegmentNumber == MemoryComponentInformation_forComparisonOnly[hashcode][key].SegmentNumber;
+                    unchanged = unchanged && MemoryComponentInformation[hashcode][key].SegmentNumber == MemoryComponentInformation_forComparisonOnly[hashcode][key].SegmentNumber;
                     // check index number
-                    changed = changed && MemoryComponentInformation[hashcode][key].IndexNumber == MemoryComponentInformation_forComparisonOnly[hashcode][key].IndexNumber;
+                    unchanged = unchanged && MemoryComponentInformation[hashcode][key].IndexNumber == MemoryComponentInformation_forComparisonOnly[hashcode][key].IndexNumber;
                     // check sensor type
-                    changed = changed && MemoryComponentInformation[hashcode][key].SID == MemoryComponentInformation_forComparisonOnly[hashcode][key].SID;
+                    unchanged = unchanged && MemoryComponentInformation[hashcode][key].SID == MemoryComponentInformation_forComparisonOnly[hashcode][key].SID;
                     // check data bytes
-                    changed = changed && _memorySerializer.GetMemorySensorData(MemoryComponentInformation[hashcode][key]) ==
+                    unchanged = unchanged && _memorySerializer.GetMemorySensorData(MemoryComponentInformation[hashcode][key]) ==
                         _memorySerializer.GetMemorySensorData(MemoryComponentInformation_forComparisonOnly[hashcode][key]);
-                    if (!changed)
+                    if (!unchanged)
                     {
                         // For a TRIGNO_LINK device the device info comparison copy is brought in
                         // line before reporting the change.

@@ -24,13 +24,22 @@ public class LinkTests
     }
 
     /// <summary>
-    /// A culture that writes 1.000,5 for one thousand and a half.
+    /// Runs action under a culture that writes 1.000,5 for one thousand and a half.
     /// </summary>
-    private static CultureInfo CommaDecimals()
+    private static void WithCommaDecimals(Action action)
     {
-        var culture = (CultureInfo)CultureInfo.InvariantCulture.Clone();
-        (culture.NumberFormat.NumberDecimalSeparator, culture.NumberFormat.NumberGroupSeparator) = (",", ".");
-        return culture;
+        var culture = CultureInfo.CurrentCulture;
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        (comma.NumberFormat.NumberDecimalSeparator, comma.NumberFormat.NumberGroupSeparator) = (",", ".");
+        CultureInfo.CurrentCulture = comma;
+        try
+        {
+            action();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     /// <summary>
@@ -133,16 +142,7 @@ public class LinkTests
         Assert.Equal((37.12, 34.56), (Assert.Single(core.Chans[0].Samples), Assert.Single(core.Chans[1].Samples)));
 
         var dynamometer = new SensorTrignoLinkBT(id, 2, 0xA1B2C3D4E5F6, 0, 60);
-        var culture = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = CommaDecimals();
-        try
-        {
-            dynamometer.ParseFrames(Frame(id, Encoding.ASCII.GetBytes("Val 0,100.5")));
-        }
-        finally
-        {
-            CultureInfo.CurrentCulture = culture;
-        }
+        WithCommaDecimals(() => dynamometer.ParseFrames(Frame(id, Encoding.ASCII.GetBytes("Val 0,100.5"))));
         Assert.Equal(45.59, Assert.Single(dynamometer.Chans[0].Samples), 5);
 
         var emg = Assert.Single(new SensorTrignoLinkAvanti(id, 12, 0xA1B2C3D4E5F6, 0, 60).Chans);
@@ -230,16 +230,7 @@ public class LinkTests
         var vo2 = new SensorTrignoLinkVO2(Guid.NewGuid(), 4, 0xA1B2C3D4E5F6, 0, 60);
         var list = ListWith(test, vo2);
 
-        var culture = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = CommaDecimals();
-        try
-        {
-            list.setSampleMode(0, "calibration = 2 L; mask = Extra Small; vent = Large; weight = 70.5");
-        }
-        finally
-        {
-            CultureInfo.CurrentCulture = culture;
-        }
+        WithCommaDecimals(() => list.setSampleMode(0, "calibration = 2 L; mask = Extra Small; vent = Large; weight = 70.5"));
         list.setSampleMode(0, "calibration = 5 L; mask = Huge; vent = Medium; weight = 80");
 
         Assert.Equal(SensorTrignoLinkVO2.CALIBRATION_VOLUME._2_LITER, vo2.CalibrationVolume);

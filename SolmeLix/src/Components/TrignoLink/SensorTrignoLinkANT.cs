@@ -310,7 +310,6 @@ namespace SolmeLix.Components.TrignoLink
                         InternalFields.Add("initialRevolutions", revCount);
                         InternalFields.Add("revCount", revCount);
                         InternalFields.Add("measTime", measTime);
-                        InternalFields.Add("timeRolloverCount", 0);
                         InternalFields.Add("revolutionRolloverCount", 0);
                     }
                     else
@@ -332,7 +331,6 @@ namespace SolmeLix.Components.TrignoLink
                         if (measTime < (double)InternalFields["measTime"])
                         {
                             //time has rolled over
-                            InternalFields["timeRolloverCount"] = (int)InternalFields["timeRolloverCount"] + 1;
                             timeDelta += 65536;
                         }
 

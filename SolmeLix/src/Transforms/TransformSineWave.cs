@@ -79,13 +79,13 @@ namespace SolmeLix.Transforms
         /// </summary>
         public override void ProcessData()
         {
+            double period = InputChannels[0].SampleRate / Math.Abs((double)mFrequency);
             for (int i = 0; i < InputChannels[0].Samples.Count; i++)
             {
                 // Phase = 2π·n·f/rate; at 10 Hz and 1000 Hz rate, sample 25 is a quarter period
                 // and gives the full amplitude.
                 double value = mAmplitude * Math.Sin(2 * Math.PI * mIndex * mFrequency / InputChannels[0].SampleRate);
                 mIndex++;
-                double period = InputChannels[0].SampleRate / Math.Abs((double)mFrequency);
                 if (mIndex >= period)
                 {
                     mIndex = (float)(mIndex - period);

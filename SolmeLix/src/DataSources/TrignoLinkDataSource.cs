@@ -37,8 +37,6 @@ namespace SolmeLix.DataSources
 
         private bool _ignoreFirmwareRequirements = false;
 
-        private Dictionary<Guid, (byte[], int)> IncompletePackets = new();
-
         public List<SensorTrignoLink> Components => ComponentRegistry.Values.Cast<SensorTrignoLink>().ToList();
 
         private BlockingCollection<FwFrame> mOutputQueue = null;
@@ -368,9 +366,9 @@ namespace SolmeLix.DataSources
 
         internal override async Task ReadFrames(BlockingCollection<FwFrame> outputQueue, Dictionary<string, (string, string)> outOfDateSensors, CancellationTokenSource cts)
         {
-            List<Task> readers = [];
+            ConcurrentBag<Task> readers = [];
             // Parallel.For returns only after every body has run, so all reader tasks are added
-            // before WaitAll; the list is not thread-safe, though, and concurrent adds can race.
+            // before WaitAll; the bodies add at the same time, hence the thread-safe bag.
             _ = Parallel.For(0, LinkCount, (index) =>
             {
                 ApiTrace.Message($"Starting Link reader {index}");
@@ -439,7 +437,9 @@ namespace SolmeLix.DataSources
                 return;
             }
 
-            IncompletePackets.Clear();
+            // Each reader keeps its own pending sample tails: a sensor streams on one link only,
+            // and the readers of several links run at the same time.
+            var IncompletePackets = new Dictionary<Guid, (byte[], int)>();
             DatasourceState = EXCLUSIVE_STATE.STREAMING;
             while (mRun)
             {
@@ -454,13 +454,14 @@ namespace SolmeLix.DataSources
                 PACKET_TYPE packetType;
                 int sLen;
                 // Any read failure stops and closes the link and returns without the stop step
-                // after the loop, so DatasourceState is left as it was.
+                // after the loop, releasing the data source as that step does.
                 if (link.ReadFrame(out packetType, out sLen, buf) != BaseComms.SEND_COMMAND_RESULT.SUCCESS)
                 {
                     ApiTrace.Message($"Error reading frame, data collection stopping for Trigno Link unit {linkIndex}");
                     link.Stop();
                     _ = link.Close();
                     mRun = false;
+                    DatasourceState = EXCLUSIVE_STATE.NONE;
                     return;
                 }
 
@@ -521,13 +522,14 @@ namespace SolmeLix.DataSources
                         else //otherwise create and add it
                         {
                             int stickerNumber = (buf[8] << 16) + (buf[9] << 8) + (buf[10] << 0);
-                            SensorTrignoLink comp = CreateComponent(linkIndex, macAddress, buf[6], buf[7], stickerNumber);
+                            // A found type of 17 is stored as type 11, as on the data path.
+                            SensorTrignoLink comp = CreateComponent(linkIndex, macAddress, buf[6] == 17 ? (byte)11 : buf[6], buf[7], stickerNumber);
 
 
-                            // A new BLE sensor is allocated only while allocated sensors across
-                            // all links are fewer than this link's slot limit and its address is
-                            // not blacklisted; otherwise it is removed right after creation.
-                            if (Components.Count(x => x.State == SelectionState.Allocated) < SupportedNumberOfSlots(linkIndex) && !mBLE_BlacklistedSensors.Contains(macAddress))
+                            // A new BLE sensor is allocated only while allocated sensors on this
+                            // link are fewer than its slot limit and its address is not
+                            // blacklisted; otherwise it is removed right after creation.
+                            if (Components.Count(x => x.State == SelectionState.Allocated && x.DeviceIdx == linkIndex) < SupportedNumberOfSlots(linkIndex) && !mBLE_BlacklistedSensors.Contains(macAddress))
                             {
                                 // Scanning is paused while the sensor is selected, and each
                                 // accepted sensor extends the scan window by five seconds; the
@@ -572,7 +574,8 @@ namespace SolmeLix.DataSources
 
                         antsensorId = (uint)buf[4] << 8;
                         antsensorId += buf[5];
-                        Guid antID = CreateSensorGUID(antsensorId, buf[6]);
+                        // Type 17 is mapped to 11, as when the sensor was found.
+                        Guid antID = CreateSensorGUID(antsensorId, buf[6] == 17 ? 11 : buf[6]);
                         // The first component with this ID is assumed to exist; a data packet for
                         // an unregistered sensor throws here.
                         if (TimeAlignmentUtility.AlignFrame(SourceType.TRIGNO_LINK, antID, rawPacketNum, rawTimestamp, ref packetNum, ref timestamp, Components.Where(x => x.Id == antID).FirstOrDefault().SensorDelay, false))
@@ -955,33 +958,34 @@ namespace SolmeLix.DataSources
             {
                 RemoveUnallocatedComponentsFromRegistry();
 
+                // A link in ANT mode drops the BLE sensors it holds, and a BLE link its ANT
+                // sensors. This is done for all links before any of them scans, because a
+                // scanning link holds the data source and removal is refused then.
+                foreach (var sensor in Components)
+                {
+                    if (mLinkModes[sensor.DeviceIdx] == TrignoConfiguration.LINK_TRANSMISSION_MODE.ANT)
+                    {
+                        if (sensor is SensorTrignoLinkBT)
+                        {
+                            RemoveLinkComponent(sensor);
+                        }
+                    }
+                    else if (sensor is SensorTrignoLinkANT)
+                    {
+                        RemoveLinkComponent(sensor);
+                    }
+                }
+
                 ApiTrace.Message("Running Link to scan for devices...");
                 _ = Parallel.For(0, LinkCount, (index) =>
                 {
-                    // A link in ANT mode drops all BLE sensors before scanning, and a BLE link
-                    // drops all ANT sensors, so one scan keeps only the radio type of the last
-                    // link processed.
                     if (mLinkModes[index] == TrignoConfiguration.LINK_TRANSMISSION_MODE.ANT)
                     {
-                        foreach (var sensor in Components)
-                        {
-                            if (sensor is SensorTrignoLinkBT)
-                            {
-                                RemoveLinkComponent(sensor);
-                            }
-                        }
                         DatasourceState = EXCLUSIVE_STATE.INFORMATION;
                         ReadLinkFrames(null, RunMode.ScanANT, index).Wait();
                     }
                     else
                     {
-                        foreach (var sensor in Components)
-                        {
-                            if (sensor is SensorTrignoLinkANT)
-                            {
-                                RemoveLinkComponent(sensor);
-                            }
-                        }
                         DatasourceState = EXCLUSIVE_STATE.INFORMATION;
                         ReadLinkFrames(null, RunMode.ScanBT, index).Wait();
                     }
@@ -1188,23 +1192,23 @@ namespace SolmeLix.DataSources
         {
             for (int i = 0; i < mLinkComms.Length; i++)
             {
-                // Only these four exact value groups map to a set; the first match returns right
-                // away, so only link 0 is ever changed.
+                // Only these four exact value groups map to a set; the first match sets it on
+                // every link and returns.
                 if (channelType == 0x02 && pairId == 0x0F && country == 0x34 && frequencyOffset == 0x4A)
                 {
-                    return LinkUtils.SetBLEFrequencySet(ref mLinkComms[i], TrignoConfiguration.FREQUENCY_SETS.A);
+                    return SetBLEfrequencySet(TrignoConfiguration.FREQUENCY_SETS.A);
                 }
                 else if (channelType == 0x02 && pairId == 0x0E && country == 0x14 && frequencyOffset == 0x2A)
                 {
-                    return LinkUtils.SetBLEFrequencySet(ref mLinkComms[i], TrignoConfiguration.FREQUENCY_SETS.B);
+                    return SetBLEfrequencySet(TrignoConfiguration.FREQUENCY_SETS.B);
                 }
                 else if (channelType == 0x2F && pairId == 0x38 && country == 0x45 && frequencyOffset == 0x4A)
                 {
-                    return LinkUtils.SetBLEFrequencySet(ref mLinkComms[i], TrignoConfiguration.FREQUENCY_SETS.C);
+                    return SetBLEfrequencySet(TrignoConfiguration.FREQUENCY_SETS.C);
                 }
                 else if (channelType == 0x02 && pairId == 0x08 && country == 0x3E && frequencyOffset == 0x4A)
                 {
-                    return LinkUtils.SetBLEFrequencySet(ref mLinkComms[i], TrignoConfiguration.FREQUENCY_SETS.D);
+                    return SetBLEfrequencySet(TrignoConfiguration.FREQUENCY_SETS.D);
                 }
             }
             return false;
@@ -1213,8 +1217,8 @@ namespace SolmeLix.DataSources
         public bool SetBLEfrequencySet(TrignoConfiguration.FREQUENCY_SETS freqSet)
         {
             bool responce = true;
-            // Set A is not applied by this overload and returns true without any change.
             if (freqSet is TrignoConfiguration.FREQUENCY_SETS.OPTIMIZED or
+                TrignoConfiguration.FREQUENCY_SETS.A or
                 TrignoConfiguration.FREQUENCY_SETS.B or
                 TrignoConfiguration.FREQUENCY_SETS.C or
                 TrignoConfiguration.FREQUENCY_SETS.D)

@@ -1694,9 +1694,9 @@ internal class TrignoRfDataSource : DataSource, ITrignoRfManager
 
       var hwtimer = new Stopwatch();
       hwtimer.Start();
-      // Clears every slot index, including dongle slots above 32. ClearConfiguration looks each
-      // index up in the 32-entry HardwareSensors.
-      for (var i = 0; i < (MAX_NUM_SENSORS * (BaseCount + TorrentCount)) + (8 * LiteCount); i++)
+      // Clears every slot of the 32-entry HardwareSensors, the only slots ClearConfiguration can
+      // look up.
+      for (var i = 0; i < MAX_NUM_SENSORS; i++)
         mHwManager.ClearConfiguration(i);
       foreach (var comp in sensorsSortedByBandwidth)
       {

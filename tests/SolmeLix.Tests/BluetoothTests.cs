@@ -33,6 +33,22 @@ public class BluetoothTests
         return queue.Cast<BtFrame>().ToList();
     }
 
+    /// <summary>
+    /// A queue that copies each frame's raw bytes at the moment the frame is added, as a consumer
+    /// that takes it at once would read them.
+    /// </summary>
+    private class SeenOnAdd : ConcurrentQueue<FwFrame>, IProducerConsumerCollection<FwFrame>
+    {
+        public readonly List<byte[]> Added = [];
+
+        bool IProducerConsumerCollection<FwFrame>.TryAdd(FwFrame item)
+        {
+            Added.Add([.. ((BtFrame)item).OriginalPacket]);
+            Enqueue(item);
+            return true;
+        }
+    }
+
     private class FakeDevice : IDevice
     {
         public Guid Id { get; } = Guid.NewGuid();
@@ -74,6 +90,33 @@ public class BluetoothTests
         Assert.Equal(new byte[] { 0x00, 0x80, 0xE8, 0x83 }, frame.ByteBuff);
         Assert.True(frame.ValidChecksum);
         Assert.False(frame.DroppedFrame);
+    }
+
+    /// <summary>
+    /// Each layout, with the chunk split after byte 1: the frame number comes whole, and the frame
+    /// is queued with all its raw bytes, the checksum last. The later layouts have a length byte,
+    /// a 16-bit number, flags, payload and checksum.
+    /// </summary>
+    [Fact]
+    public void EachLayoutQueuesAWholeFrameFromSplitChunks()
+    {
+        byte[] r3 = [8, 0x00, 0x01, 0x05, 0x00, 0x80, 0xE8, 0x83];
+        var layouts = new (Action<FrameBuilder, byte[]> Process, byte[] Bytes)[]
+        {
+            ((b, c) => b.ProcessChunk(c), Frame(1, 0x05, 0xEC, 0x00, 0x80, 0xE8, 0x83)),
+            ((b, c) => b.ProcessChunkForR31(c), r3),
+            ((b, c) => b.ProcessChunkForR3(c), r3),
+        };
+        foreach (var (process, bytes) in layouts)
+        {
+            var seen = new SeenOnAdd();
+            var builder = new FrameBuilder(Guid.NewGuid(), new BlockingCollection<FwFrame>(seen));
+            process(builder, bytes[..2]);
+            process(builder, bytes[2..]);
+
+            Assert.Equal(1u, Assert.Single(seen).FrameNumber);
+            Assert.Equal(bytes, Assert.Single(seen.Added));
+        }
     }
 
     /// <summary>

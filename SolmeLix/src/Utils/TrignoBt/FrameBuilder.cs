@@ -95,11 +95,12 @@ namespace SolmeLix.Utils.TrignoBt
                         }
                     default:
                         {
-                            // The last byte of the frame is its checksum; the frame is queued
-                            // before that byte is stored in the raw copy below.
+                            // The last byte of the frame is its checksum; it is stored in the raw
+                            // copy before the frame is queued.
                             if (mBytesProcessed == mLength - 1)
                             {
                                 mChecksum = chunk[i];
+                                mOriginalData[mBytesProcessed] = chunk[i];
                                 BtFrame tmpBtFrame = new BtFrame(mLength, mFrameNumber, mId, mFlags, mData, mOriginalData, mChecksum, false);
                                 mOutputQueue.Add(tmpBtFrame);
                             }
@@ -144,7 +145,7 @@ namespace SolmeLix.Utils.TrignoBt
                 {
                     case 2:
                         {
-                            tmp = chunk[i - 1];
+                            tmp = mOriginalData[1];
                             tmp = (UInt16)(tmp << 8);
                             tmp = (UInt16)(tmp + chunk[i]);
                             mPrevFrameNumber = mFrameNumber;
@@ -177,6 +178,7 @@ namespace SolmeLix.Utils.TrignoBt
                             if (mBytesProcessed == mLength - 1)
                             {
                                 mChecksum = chunk[i];
+                                mOriginalData[mBytesProcessed] = chunk[i];
                                 BtFrame tmpBtFrame = new BtFrame(mLength, mFrameNumber, mId, mFlags, mData, mOriginalData, mChecksum, false);
                                 mOutputQueue.Add(tmpBtFrame);
                             }
@@ -192,8 +194,8 @@ namespace SolmeLix.Utils.TrignoBt
         }
         
         /// <summary>
-        /// Same layout as ProcessChunkForR31, but the high byte of the frame number is kept in the
-        /// tmp field, so a number split across two chunks is still assembled correctly.
+        /// Same layout as ProcessChunkForR31; the high byte of the frame number is kept in the tmp
+        /// field until the low byte arrives, in this chunk or the next.
         /// </summary>
         public void ProcessChunkForR3(byte[] chunk)
         {
@@ -251,6 +253,7 @@ namespace SolmeLix.Utils.TrignoBt
                             if (mBytesProcessed == mLength - 1)
                             {
                                 mChecksum = chunk[i];
+                                mOriginalData[mBytesProcessed] = chunk[i];
                                 BtFrame tmpBtFrame = new BtFrame(mLength, mFrameNumber, mId, mFlags, mData, mOriginalData, mChecksum, false);
                                 mOutputQueue.Add(tmpBtFrame);
                             }

@@ -59,6 +59,8 @@ public class TransformTests
 
         // (1, -2) x 2 = (2, -4); + 0.5 = (2.5, -3.5); the line through (0,1) and (2,5) is y = 2x + 1: (6, -6).
         Assert.Equal(new[] { 6.0, -6 }, Assert.Single(frame.TransformData).Data);
+        // The samples came in triggered, and each stage hands that flag on.
+        Assert.Equal(new[] { true, true }, path[2].OutputChannels[0].TriggeredSampleFlags);
     }
 
     [Fact]
@@ -183,13 +185,16 @@ public class TransformTests
         Assert.All(output, v => Assert.Equal(2 / Math.PI, v, 0.005));
     }
 
-    [Fact]
-    public void CurveFitRunsOfflineOnTheStageBeforeIt()
+    [Theory]
+    [InlineData(1000, new double[] { 2, 0.5, 0, 0.5, 2 })]
+    [InlineData(2000, new double[] { 2, 1.125, 0.5, 0.125, 0 })]
+    public void CurveFitRunsOfflineOnTheStageBeforeIt(double rate, double[] samples)
     {
-        // At 1000 Hz x is the sample index. 2 - 2x + 0.5x^2 at x = 0..4, less 1, is fitted by
-        // 1 - 2x + 0.5x^2; only the last stage's output comes back.
+        // x is the sample's time in ms: 0..4 at 1000 Hz, 0..2 in steps of 0.5 at 2000 Hz.
+        // 2 - 2x + 0.5x^2 at those x, less 1, is fitted by 1 - 2x + 0.5x^2; only the last stage's
+        // output comes back.
         var output = StaticTransform.RunStaticTransforms(new List<Transform> { new TransformOffset(-1f), new TransformCurveFit(1, 1, 2) },
-            1000, new List<double> { 2, 0.5, 0, 0.5, 2 });
+            rate, samples.ToList());
 
         Near(new[] { 1.0, -2, 0.5 }, Assert.Single(output));
     }
@@ -256,6 +261,14 @@ public class TransformTests
         // The low-pass takes one input; given two, its rate check refuses the chain.
         new TransformConnector(manager).SetupTransforms(new TransformSet(Inputs(2, 1000), new TransformButterworthLowPassFilter(1, 1, 10)));
         Assert.Throws<TransformChainException>(() => manager.GenerateTopology());
+
+        // A transform removed after the topology was made leaves no link behind in the others.
+        var chained = new TransformManager();
+        var path = new List<Transform> { new TransformScale(2), new TransformOffset(1) };
+        new TransformConnector(chained).SetupTransforms(new TransformSet(Inputs(1, 1000), path));
+        chained.GenerateTopology();
+        chained.RemoveTransform(path[0]);
+        Assert.Equal(path[1], Assert.Single(Assert.Single(chained.GetDistinctDags()).transforms));
     }
 
     [Fact]

@@ -21,8 +21,9 @@ namespace SolmeLix.Transforms
                 var sampleCoords = new List<double>();
                 for (int i = 0; i < InputChannels[j].Samples.Count; i++)
                 {
-                    // Gives x = i * SampleRate / 1000. For example, 2000 Hz gives x = 0, 2, 4.
-                    sampleCoords.Add(i * (InputChannels[j].SampleRate / 1000.0));
+                    // Gives x = i * 1000 / SampleRate, the sample's time in ms. For example, 2000 Hz
+                    // gives x = 0, 0.5, 1.
+                    sampleCoords.Add(i / (InputChannels[j].SampleRate / 1000.0));
                 }
                 // Returns CurveOrder+1 coefficients, constant term first. These coefficients, not
                 // samples, become the channel's output.

@@ -77,6 +77,12 @@ namespace SolmeLix.Transforms
             var idx = Transforms.FindIndex(x => x.NodeId == guid);
             Transforms.RemoveAt(idx);
             Tasks.Remove(guid);
+            // The links GenerateTopology made to the removed transform go with it.
+            foreach (var other in Transforms)
+            {
+                other.ChildNodes.RemoveAll(id => id == guid);
+                other.ParentNodes.RemoveAll(id => id == guid);
+            }
         }
 
         private void PlaceHolder()

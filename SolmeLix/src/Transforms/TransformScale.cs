@@ -39,12 +39,10 @@ namespace SolmeLix.Transforms
                     }
                     else
                     {
-                        // The lost-frame flag is passed for both flag arguments, so a lost sample
-                        // is also marked triggered here.
                         OutputChannels[i].AddSample(
                         InputChannels[i].Samples[j] * mScale,
                         InputChannels[i].LostFrameFlag[j],
-                        InputChannels[i].LostFrameFlag[j]
+                        InputChannels[i].TriggeredSampleFlags[j]
                         );
                     }
                 }

@@ -155,12 +155,12 @@ public class RfTests
     public void FlashRecordsRoundTripThroughTheirBytes()
     {
         var serializer = new TrignoSensorFlashMemorySerializer();
-        var first = new TrignoSensorMemoryEntry(0xABCDEF, "", null, true, 2, 1, 200, 31, 0, 1023, true, false, true, true);
+        var first = new TrignoSensorMemoryEntry(0xABCDEF, "", null, true, 2, 1, 200, 31, 0, 2047, true, false, true, true);
         var second = new TrignoSensorMemoryEntry(1, "", null, true, 2, 2, 0, 0, 0, 0, false, true, false, false);
 
-        // SID high byte first, sticker, slot 31 << 3 | mode bits 8-9 (3) = 0xFB, mode low byte,
+        // SID high byte first, sticker, slot 31 << 3 | mode bits 8-10 (7) = 0xFF, mode low byte,
         // 0, flags DIO_0 8 + DIO_1 4 + DIO_6 2 + quarantine 1
-        Assert.Equal(new byte[] { 0xAB, 0xCD, 0xEF, 200, 0xFB, 0xFF, 0, 0x0B }, serializer.ConvertToBytes(first));
+        Assert.Equal(new byte[] { 0xAB, 0xCD, 0xEF, 200, 0xFF, 0xFF, 0, 0x0B }, serializer.ConvertToBytes(first));
         Assert.Equal(new byte[] { 0, 0, 1, 0, 0, 0, 0, 0x04 }, serializer.ConvertToBytes(second));
 
         var segment = new byte[32];

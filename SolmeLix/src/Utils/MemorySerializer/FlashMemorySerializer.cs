@@ -154,10 +154,10 @@ namespace SolmeLix.Utils.MemorySerializer
                 if (sid != 0)
                 {
                     int stickerNumber = data[3 + offset];
-                    // Slot is the top five bits of byte 4; mode joins the low two bits of byte 4
+                    // Slot is the top five bits of byte 4; mode joins the low three bits of byte 4
                     // with byte 5.
                     int slotNumber = data[4 + offset] >> 3;
-                    int mode = ((data[4 + offset] & 0x03) << 8) | data[5 + offset];
+                    int mode = ((data[4 + offset] & 0x07) << 8) | data[5 + offset];
                     bool dio0 = (data[7 + offset] & 0x08) == 0x08;
                     bool dio1 = (data[7 + offset] & 0x04) == 0x04;
                     bool dio6 = (data[7 + offset] & 0x02) == 0x02;

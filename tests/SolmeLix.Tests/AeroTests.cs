@@ -188,6 +188,22 @@ public class AeroTests
     }
 
     /// <summary>
+    /// Behind the licence gate, as after ValidateBase: a configuration that fails for want of an
+    /// RF source reaches the caller and leaves the pipeline marked unconfigured.
+    /// </summary>
+    [Fact]
+    public void ConfigureWithoutAnRfSourceFailsAndLeavesItUnconfigured()
+    {
+        using var test = new TestPipeline(SourceType.SIMULATED);
+        var aero = new AeroBase { isValidated = true, pipelineConfigured = true };
+        typeof(AeroBase).GetField("RFPipeline", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(aero, test.Pipeline);
+
+        Printed(() => Assert.Throws<PipelineException>(() => aero.Configure(new List<int>(), new List<TransformSet>())));
+
+        Assert.False(aero.pipelineConfigured);
+    }
+
+    /// <summary>
     /// Without an RF source the list counts no RF sensors rather than asking for the RF manager.
     /// </summary>
     [Fact]

@@ -477,10 +477,9 @@ namespace Aero.TrignoComms
         }
 
         /// <summary>
-        /// If the pipeline is Armed, it is disarmed before the trigger changes. ResetPipeline is
-        /// async void, so that disarm is not awaited. triggerType 0 sets the start trigger flag and
-        /// 1 sets the stop trigger flag; any other value goes to the device but leaves both local
-        /// flags as they were.
+        /// If the pipeline is Armed, it is disarmed before the trigger changes; that disarm is not
+        /// awaited. triggerType 0 sets the start trigger flag and 1 sets the stop trigger flag; any
+        /// other value goes to the device but leaves both local flags as they were.
         /// </summary>
         public void SetTrigger(bool isEnabled, byte channel, bool is5Volts, bool isRisingEdge, byte triggerType)
         {
@@ -516,8 +515,8 @@ namespace Aero.TrignoComms
 
         /// <summary>
         /// This overload builds a new DataLine instead of using dataPipe, and it also sets the
-        /// local trigger flags. The receiver type is checked before configuring, so a missing RF
-        /// source throws here rather than being caught below.
+        /// local trigger flags. A missing RF source fails the receiver type check, which throws to
+        /// the caller.
         /// </summary>
         public void Configure(List<int> selectedSensors, List<TransformSet> selectedTransforms, int frameThroughput = 2, bool starttrigger = false, bool stoptrigger = false)
         {
@@ -535,13 +534,18 @@ namespace Aero.TrignoComms
             catch (PipelineException e)
             {
                 // Only the bandwidth-overlap failure is handled, by disarming the pipeline and
-                // clearing pipelineConfigured. Any other PipelineException is swallowed, and
-                // pipelineConfigured keeps its previous value.
+                // clearing pipelineConfigured. Any other PipelineException clears it too and goes
+                // on to the caller.
                 if (e.ToString().Contains("overlapping bandwidths"))
                 {
                     Console.WriteLine("Aero Error: System Capacity Exceeded - Cannot Configure Pipeline");
                     pipelineConfigured = false;
                     ResetPipeline();
+                }
+                else
+                {
+                    pipelineConfigured = false;
+                    throw;
                 }
             }
             // When logging is on and no directory was set, the current directory "./" is used.
@@ -574,6 +578,11 @@ namespace Aero.TrignoComms
                     Console.WriteLine("Aero Error: System Capacity Exceeded - Cannot Configure Pipeline");
                     pipelineConfigured = false;
                     ResetPipeline();
+                }
+                else
+                {
+                    pipelineConfigured = false;
+                    throw;
                 }
             }
             if (logDataFlag)
@@ -771,7 +780,7 @@ namespace Aero.TrignoComms
             return;
         }
 
-        public async void ResetPipeline()
+        public async Task ResetPipeline()
         {
             pipelineConfigured = false;
             await RFPipeline.DisarmPipeline();
@@ -1151,7 +1160,7 @@ namespace Aero.TrignoComms
         {
             // Returns without scanning when the pipeline is not in a state that can scan. The
             // caller still goes on to ApplyAnalogInputSettings.
-            if (!ReadyPipelineForScan())
+            if (!await ReadyPipelineForScan())
             {
                 return;
             }
@@ -1172,10 +1181,10 @@ namespace Aero.TrignoComms
         }
 
         /// <summary>
-        /// Off and Connected can scan as they are. Armed is disarmed first and then treated as
-        /// ready, although that disarm is not awaited. Every other state refuses the scan.
+        /// Off and Connected can scan as they are. Armed is disarmed first, and the scan waits for
+        /// that disarm. Every other state refuses the scan.
         /// </summary>
-        private bool ReadyPipelineForScan()
+        private async Task<bool> ReadyPipelineForScan()
         {
             CheckValidated();
 
@@ -1186,7 +1195,7 @@ namespace Aero.TrignoComms
                 if (state == Pipeline.ProcessState.Armed)
                 {
                     Console.WriteLine("Aero Warning: Pipeline state transitioning from Armed to Connected (to initiate the scan)");
-                    ResetPipeline();
+                    await ResetPipeline();
                     return true;
                 }
             }

@@ -58,6 +58,8 @@ namespace SolmeLix.Utils.TrignoBt
                     mIdx = 0;
                 }
 
+                // Each byte goes into the raw copy first, so a frame queued below is whole.
+                mOriginalData[mBytesProcessed] = chunk[i];
                 UInt16 tmp;
                 switch (mBytesProcessed)
                 {
@@ -95,12 +97,10 @@ namespace SolmeLix.Utils.TrignoBt
                         }
                     default:
                         {
-                            // The last byte of the frame is its checksum; it is stored in the raw
-                            // copy before the frame is queued.
+                            // The last byte of the frame is its checksum.
                             if (mBytesProcessed == mLength - 1)
                             {
                                 mChecksum = chunk[i];
-                                mOriginalData[mBytesProcessed] = chunk[i];
                                 BtFrame tmpBtFrame = new BtFrame(mLength, mFrameNumber, mId, mFlags, mData, mOriginalData, mChecksum, false);
                                 mOutputQueue.Add(tmpBtFrame);
                             }
@@ -111,7 +111,7 @@ namespace SolmeLix.Utils.TrignoBt
                             break;
                         }
                 }
-                mOriginalData[mBytesProcessed++] = chunk[i];
+                mBytesProcessed++;
             }
         }
 
@@ -140,6 +140,8 @@ namespace SolmeLix.Utils.TrignoBt
                     mIdx = 0;
                 }
 
+                // Each byte goes into the raw copy first, so a frame queued below is whole.
+                mOriginalData[mBytesProcessed] = chunk[i];
                 UInt16 tmp;
                 switch (mBytesProcessed)
                 {
@@ -178,7 +180,6 @@ namespace SolmeLix.Utils.TrignoBt
                             if (mBytesProcessed == mLength - 1)
                             {
                                 mChecksum = chunk[i];
-                                mOriginalData[mBytesProcessed] = chunk[i];
                                 BtFrame tmpBtFrame = new BtFrame(mLength, mFrameNumber, mId, mFlags, mData, mOriginalData, mChecksum, false);
                                 mOutputQueue.Add(tmpBtFrame);
                             }
@@ -189,7 +190,7 @@ namespace SolmeLix.Utils.TrignoBt
                             break;
                         }
                 }
-                mOriginalData[mBytesProcessed++] = chunk[i];
+                mBytesProcessed++;
             }
         }
         
@@ -216,6 +217,8 @@ namespace SolmeLix.Utils.TrignoBt
                     mIdx = 0;
                 }
 
+                // Each byte goes into the raw copy first, so a frame queued below is whole.
+                mOriginalData[mBytesProcessed] = chunk[i];
                 switch (mBytesProcessed)
                 {
                     case 1:
@@ -253,7 +256,6 @@ namespace SolmeLix.Utils.TrignoBt
                             if (mBytesProcessed == mLength - 1)
                             {
                                 mChecksum = chunk[i];
-                                mOriginalData[mBytesProcessed] = chunk[i];
                                 BtFrame tmpBtFrame = new BtFrame(mLength, mFrameNumber, mId, mFlags, mData, mOriginalData, mChecksum, false);
                                 mOutputQueue.Add(tmpBtFrame);
                             }
@@ -264,7 +266,7 @@ namespace SolmeLix.Utils.TrignoBt
                             break;
                         }
                 }
-                mOriginalData[mBytesProcessed++] = chunk[i];
+                mBytesProcessed++;
             }
         }
         #endregion Methods and Functions
